@@ -59,4 +59,16 @@ public class DownloadOptions
 
     public bool GetBorderless() => _borderless;
     public void SetBorderless(bool value) => _borderless = value;
+
+    public string Format { get => _windowTitle; set => _windowTitle = value; }
+    public int Bitrate { get => _width; set => _width = value; }
+    public int MaxHeight { get => _height; set => _height = value; }
+    public bool EmbedMetadata { get => _showCursor; set => _showCursor = value; }
+    public bool NormalizeTitles { get => _vSync; set => _vSync = value; }
+    public bool UseNamingTemplate { get => _enabled; set => _enabled = value; }
+    public bool SkipExisting { get => _muted; set => _muted = value; }
+    public string PreferredCodec { get => _theme; set => _theme = value; }
+    public int SpeedLimit { get => _opacity; set => _opacity = value; }
+    public bool KeepOriginalAudio { get => _maximized; set => _maximized = value; }
+    public bool RemoveSponsorSegments { get => _borderless; set => _borderless = value; }
 }

@@ -94,11 +94,11 @@ namespace App.Stages
             if (System.Diagnostics.Debugger.IsAttached)
             {
                 PageOptions debugStatus = new PageOptions();
-                debugStatus.vw(false);
-                debugStatus.vx(false);
-                debugStatus.vw(0);
-                debugStatus.vw(machineId);
-                debugStatus.vx(StringTable.GetText219());
+                debugStatus.IsPremium = false;
+                debugStatus.IsTrial = false;
+                debugStatus.Limit = 0;
+                debugStatus.Title = machineId;
+                debugStatus.Note = StringTable.GetText219();
                 return debugStatus;
             }
 
@@ -127,10 +127,10 @@ namespace App.Stages
                 if (num < RevalidateDays + OfflineGraceDays)
                 {
                     PageOptions licensed = new PageOptions();
-                    licensed.vw(true);
-                    licensed.vx(false);
-                    licensed.vw(machineId);
-                    licensed.vx(StringTable.GetText222());
+                    licensed.IsPremium = true;
+                    licensed.IsTrial = false;
+                    licensed.Title = machineId;
+                    licensed.Note = StringTable.GetText222();
                     return licensed;
                 }
             }
@@ -184,19 +184,19 @@ namespace App.Stages
                 // days left.
                 int daysLeft = Math.Max(1, (int)Math.Ceiling(TrialDays - num2));
                 PageOptions trial = new PageOptions();
-                trial.vw(true);
-                trial.vx(true);
-                trial.vw(daysLeft);
-                trial.vw(machineId);
-                trial.vx(StringTable.GetText226() + daysLeft + StringTable.GetText227());
+                trial.IsPremium = true;
+                trial.IsTrial = true;
+                trial.Limit = daysLeft;
+                trial.Title = machineId;
+                trial.Note = StringTable.GetText226() + daysLeft + StringTable.GetText227();
                 return trial;
             }
             PageOptions expired = new PageOptions();
-            expired.vw(false);
-            expired.vx(false);
-            expired.vw(0);
-            expired.vw(machineId);
-            expired.vx(bln ? StringTable.GetText229() : StringTable.GetText228());
+            expired.IsPremium = false;
+            expired.IsTrial = false;
+            expired.Limit = 0;
+            expired.Title = machineId;
+            expired.Note = bln ? StringTable.GetText229() : StringTable.GetText228();
             return expired;
         }
 
@@ -206,16 +206,16 @@ namespace App.Stages
             {
                 return false;
             }
-            if (!status.vw())
+            if (!status.IsPremium)
             {
                 return false;
             }
             // A status built on another machine, or with a different id, is refused.
-            if (status.Title() != machineId)
+            if (status.Title != machineId)
             {
                 return false; // status bound to a different PC
             }
-            if (!status.vx())
+            if (!status.IsTrial)
             {
                 // An activation status is re-checked against the token on disk, so a hand-built
                 // status object is not enough.
@@ -224,7 +224,7 @@ namespace App.Stages
                 return !string.IsNullOrEmpty(text) && this.VerifyToken(text, out t);
             }
             // A trial status counts only when its days-left value lies between 1 and TrialDays.
-            return status.Limit() > 0 && status.Limit() <= TrialDays;
+            return status.Limit > 0 && status.Limit <= TrialDays;
         }
 
         // Parses an ISO-8601 timestamp and normalizes it to UTC so local
@@ -590,7 +590,7 @@ namespace App.Stages
             string version = typeof(LicenseManager).Assembly.GetName().Version?.ToString() ?? StringTable.GetText30();
             // The body is parsed whatever the status code, so an error reply's JSON reaches the
             // callers. A non-JSON body throws, and the callers' catch handles it.
-            using (HttpResponseMessage response = await LicenseManager.httpClient.PostAsJsonAsync(StringTable.GetText477() + endpoint, new ActivationPayload<string, string, string>(licenseKey, machineId, version)))
+            using (HttpResponseMessage response = await LicenseManager.httpClient.PostAsJsonAsync(StringTable.GetText477() + endpoint, new { licenseKey, machineId, version }))
             {
                 string body = await response.Content.ReadAsStringAsync();
                 return System.Text.Json.Nodes.JsonNode.Parse(body) as System.Text.Json.Nodes.JsonObject;

@@ -18,8 +18,9 @@ namespace App.Stages
         public string Title { get; set; } = string.Empty;
         public string Note { get; set; } = string.Empty;
 
-        public bool IsExecuting { get => _isExecuting; set => _isExecuting = value; }
-        public bool IsWarning { get => _isWarning; set => _isWarning = value; }
+        public bool IsPremium { get => _isExecuting; set => _isExecuting = value; }
+        public bool IsTrial { get => _isWarning; set => _isWarning = value; }
         public int Limit { get => _limit; set => _limit = value; }
+        public bool IsActivated => IsPremium && !IsTrial;
     }
 }

@@ -262,6 +262,7 @@ public partial class ParallelDownloader : IDisposable
     {
         await using var src = await resp.Content.ReadAsStreamAsync(ct);
         var buf = new byte[BufferSize];
+        fs.Position = startOffset;
         long position = 0;
         int n;
         while ((n = await src.ReadAsync(buf.AsMemory(), ct)) > 0)

@@ -1,6 +1,6 @@
 namespace App.Stages;
 
 /// <summary>
-/// Order matters: None precedes First, and later steps follow in sequence.
+/// Order matters: Waiting, a new item's state, comes first, and later steps follow in sequence.
 /// </summary>
-public enum Stage { None, First, Second, Third, Fourth, Fifth }
+public enum Stage { Waiting, Starting, Downloading, Converting, Completed, Stopped, Failed, Skipped }

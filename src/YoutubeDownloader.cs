@@ -24,7 +24,7 @@ public class YoutubeDownloader
     /// <summary>Limits how many MP3 conversions run at once.</summary>
     private readonly SemaphoreSlim _processPool;
 
-    private readonly ProcessTracker _processes = new ProcessTracker();
+    private readonly ProcessSuspender _processes = new ProcessSuspender();
 
     /// <summary>While this returns true, work waits before starting the next step.</summary>
     public Func<bool>? ContinueCondition { get; set; }
@@ -35,7 +35,7 @@ public class YoutubeDownloader
     /// </summary>
     public void SetPaused(bool paused)
     {
-        _processes.SetPaused(paused);
+        _processes.SetSuspended(paused);
     }
 
     private async Task WaitWhileConditionAsync(CancellationToken ct)
@@ -165,7 +165,7 @@ public class YoutubeDownloader
             var name = title ?? StringTable.GetText401();
             if (options.NormalizeTitles)
             {
-                name = TextNormalizer.Normalize(name);
+                name = TextTranslator.Translate(name);
             }
             results.Add(new MainViewModel
             {
@@ -266,7 +266,7 @@ public class YoutubeDownloader
                 var title = GetString(entry, StringTable.GetText115()) ?? StringTable.GetText401();
                 if (options.NormalizeTitles)
                 {
-                    title = TextNormalizer.Normalize(title);
+                    title = TextTranslator.Translate(title);
                 }
                 var url = ResolveThumbnailUrl(entry, id, target);
                 results.Add(new MainViewModel
@@ -297,7 +297,7 @@ public class YoutubeDownloader
             var singleTitle = GetString(root, StringTable.GetText115()) ?? StringTable.GetText401();
             if (options.NormalizeTitles)
             {
-                singleTitle = TextNormalizer.Normalize(singleTitle);
+                singleTitle = TextTranslator.Translate(singleTitle);
             }
             var singleUrl = ResolveThumbnailUrl(root, singleId, target);
             results.Add(new MainViewModel
@@ -353,7 +353,7 @@ public class YoutubeDownloader
                 {
                     var video = await Youtube.Videos.GetAsync(StripUrlParameters(item.Description.Trim()), token);
                     item.Title = video.Id;
-                    item.Author = options.NormalizeTitles ? TextNormalizer.Normalize(video.Title) : video.Title;
+                    item.Author = options.NormalizeTitles ? TextTranslator.Translate(video.Title) : video.Title;
                     item.Tag = video.Author.ChannelTitle;
                     if (video.Duration.HasValue && video.Duration.Value > TimeSpan.Zero)
                     {
@@ -394,7 +394,7 @@ public class YoutubeDownloader
                     var title = GetString(root, StringTable.GetText115());
                     if (!string.IsNullOrEmpty(title))
                     {
-                        item.Author = options.NormalizeTitles ? TextNormalizer.Normalize(title) : title;
+                        item.Author = options.NormalizeTitles ? TextTranslator.Translate(title) : title;
                     }
                     // Falls back through two JSON fields and then keeps the existing channel, so a
                     // missing field never clears a known value.
@@ -418,7 +418,7 @@ public class YoutubeDownloader
 
         // The check uses the id and format, not the output file name, so a renamed or retitled
         // item still counts as saved.
-        if (options.SkipExisting && PageStore.Instance().FileExists(item.Title, item.Theme))
+        if (options.SkipExisting && PageStore.Instance.FileExists(item.Title, item.Theme))
         {
             item.SelectedItem = Stage.Skipped;
             item.Caption = StringTable.GetText530();
@@ -637,8 +637,8 @@ public class YoutubeDownloader
                             thumbnailPath,
                             conversionProgress,
                             token,
-                            _processes.Register,
-                            _processes.Unregister);
+                            _processes.AddProcess,
+                            _processes.RemoveProcess);
                     }
                     finally
                     {
@@ -658,7 +658,7 @@ public class YoutubeDownloader
                 item.Query = outputPath;
                 // The entry is saved only after the file is confirmed, which is what the skip
                 // check above relies on.
-                PageStore.Instance().SaveEntry(item.Title, item.Author, item.Description, item.Query, item.Theme);
+                PageStore.Instance.SaveEntry(item.Title, item.Author, item.Description, item.Query, item.Theme);
                 item.Opacity = 100;
                 item.SelectedItem = Stage.Completed;
                 item.Caption = StringTable.GetText555();
@@ -858,7 +858,7 @@ public class YoutubeDownloader
                 item.SelectedItem = Stage.Converting;
                 item.Subtitle = StringTable.GetText565();
                 var ffmpegProgress = CreateFFmpegProgress(item, progressEnd, 99, duration, StringTable.GetText566());
-                await MediaTools.MergeAudioAsync(videoPath, audioPath, outputPath, ffmpegProgress, ct, _processes.Register, _processes.Unregister);
+                await MediaTools.MergeAudioAsync(videoPath, audioPath, outputPath, ffmpegProgress, ct, _processes.AddProcess, _processes.RemoveProcess);
             }
             finally
             {
@@ -962,7 +962,7 @@ public class YoutubeDownloader
         // The process id is registered while running so pausing can reach it, and unregistered in
         // the finally even when the run fails or is cancelled.
         var task = command.ExecuteAsync(ct);
-        _processes.Register(task.ProcessId);
+        _processes.AddProcess(task.ProcessId);
 
         CommandResult result;
         try
@@ -971,7 +971,7 @@ public class YoutubeDownloader
         }
         finally
         {
-            _processes.Unregister(task.ProcessId);
+            _processes.RemoveProcess(task.ProcessId);
         }
 
         // Only lines matching the error prefix are collected, so a failing run with no such lines

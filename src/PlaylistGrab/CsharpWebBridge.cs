@@ -454,9 +454,9 @@ public class CsharpWebBridge
         try
         {
             // A web link that is not YouTube cannot be inspected without the external tool path.
-            if ((query.StartsWith(StringTable.GetText137(), StringComparison.OrdinalIgnoreCase) || query.StartsWith(StringTable.GetText138(), StringComparison.OrdinalIgnoreCase)) && !YoutubeDownloader.IsYoutubeUrl(query) && !YoutubeDownloader.HasToolPath()) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText139(), hint = StringTable.GetText140() });
+            if ((query.StartsWith(StringTable.GetText137(), StringComparison.OrdinalIgnoreCase) || query.StartsWith(StringTable.GetText138(), StringComparison.OrdinalIgnoreCase)) && !YoutubeDownloader.IsYoutubeUrl(query) && !YoutubeDownloader.HasToolPath) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText139(), hint = StringTable.GetText140() });
             var downloader = new YoutubeDownloader(3, 0);
-            var options = new DownloadOptions { MediaType = StringTable.GetText56(), FetchMetadata = true };
+            var options = new DownloadOptions { Format = StringTable.GetText56(), NormalizeTitles = true };
             var entries = Task.Run(() => downloader.SearchAsync(query, options, playlist)).GetAwaiter().GetResult();
             if (entries.Count == 0) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText141() });
             // A single result uses its own title, and several results use a count label instead.
@@ -588,7 +588,7 @@ public class CsharpWebBridge
             if (_items.Count == 0) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText157() });
             // Non-YouTube links need the external tool; one such link without a tool path rejects
             // the whole batch.
-            if (!YoutubeDownloader.HasToolPath() && _items.Any(item => !YoutubeDownloader.IsYoutubeUrl(item.Description))) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText139(), hint = StringTable.GetText140() });
+            if (!YoutubeDownloader.HasToolPath && _items.Any(item => !YoutubeDownloader.IsYoutubeUrl(item.Description))) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText139(), hint = StringTable.GetText140() });
             // Free plans may queue only one item per batch.
             if (!premium && _items.Count > 1) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText158() });
 
@@ -648,17 +648,17 @@ public class CsharpWebBridge
 
             var options = new DownloadOptions
             {
-                MediaType = mediaType,
-                AudioBitrate = audioBitrate,
-                VideoHeight = videoHeight,
-                EmbedThumbnail = embedThumbnail,
-                FetchMetadata = true,
-                IsBatch = _items.Count > 1,
-                SeparateDirectory = separateDirectory,
-                DirectoryTemplate = subdirectoryTemplate,
-                MaxDuration = maxDuration,
-                CustomPathLocked = customPathLocked,
-                UsePoToken = usePoToken,
+                Format = mediaType,
+                Bitrate = audioBitrate,
+                MaxHeight = videoHeight,
+                EmbedMetadata = embedThumbnail,
+                NormalizeTitles = true,
+                UseNamingTemplate = _items.Count > 1,
+                SkipExisting = separateDirectory,
+                PreferredCodec = subdirectoryTemplate,
+                SpeedLimit = maxDuration,
+                KeepOriginalAudio = customPathLocked,
+                RemoveSponsorSegments = usePoToken,
             };
 
             // Fire and forget: the reply goes back to the page immediately, and the page follows
@@ -791,7 +791,7 @@ public class CsharpWebBridge
             {
                 [StringTable.GetText177()] = new { batchId = _batchId, batchStatus = _batchStatus, batchProgressText = _batchProgressText, batchProgress = Math.Round(total, 1), items, paused = _paused, searchResults = false, searchOffset = 0, playlist = (string?)null, warnings = Array.Empty<string>() }
             };
-            return JsonSerializer.Serialize(new { state, preview = _previewUrlValue, clipboard, license = Settings(), updater = new { updating = YtDlpUpdater.GetIsUpdating(), progress = YtDlpUpdater.GetProgressPercent(), hasToolPath = YoutubeDownloader.HasToolPath() } });
+            return JsonSerializer.Serialize(new { state, preview = _previewUrlValue, clipboard, license = Settings(), updater = new { updating = YtDlpUpdater.GetIsUpdating(), progress = YtDlpUpdater.GetProgressPercent(), hasToolPath = YoutubeDownloader.HasToolPath } });
         }
     }
 
