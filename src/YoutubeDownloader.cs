@@ -658,7 +658,7 @@ public class YoutubeDownloader
                 item.Query = outputPath;
                 // The entry is saved only after the file is confirmed, which is what the skip
                 // check above relies on.
-                PageStore.Instance.SaveEntry(item.Title, item.Author, item.Description, item.Query, item.Theme);
+                PageStore.Instance.SaveEntry(item.Title, item.Author, item.Query, item.Category, item.Theme);
                 item.Opacity = 100;
                 item.SelectedItem = Stage.Completed;
                 item.Caption = StringTable.GetText555();

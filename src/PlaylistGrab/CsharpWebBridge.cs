@@ -271,7 +271,7 @@ public class CsharpWebBridge
             if (dialog.ShowDialog().GetValueOrDefault()) path = dialog.FileName;
         });
         if (string.IsNullOrEmpty(path)) return JsonSerializer.Serialize(new { ok = true });
-        var rows = PageStore.Instance.GetAll().Select(track => new { title = track.Title, artist = track.Artist, album = track.Album, genre = track.Genre, comment = track.Comment, releaseDate = track.ReleaseDate.ToUniversalTime().ToString(StringTable.GetText209()) }).ToArray();
+        var rows = PageStore.Instance.GetAll().Select(track => new JsonObject { [StringTable.GetText114()] = track.Title, [StringTable.GetText115()] = track.Artist, [StringTable.GetText116()] = track.Album, [StringTable.GetText117()] = track.Genre, [StringTable.GetText55()] = track.Comment, [StringTable.GetText118()] = track.ReleaseDate.ToUniversalTime().ToString(StringTable.GetText209()) }).ToArray();
         File.WriteAllText(path, JsonSerializer.Serialize(rows, new JsonSerializerOptions { WriteIndented = true }));
         return JsonSerializer.Serialize(new { ok = true, path });
     }
@@ -467,8 +467,8 @@ public class CsharpWebBridge
                 title = item.Author,
                 id = item.Title,
                 url = item.Description,
-                duration = item.Tag,
-                channel = item.Notes,
+                duration = item.Notes,
+                channel = item.Tag,
                 thumbnail = !string.IsNullOrEmpty(item.Category) ? item.Category : YoutubeDownloader.IsYoutubeUrl(item.Description) ? StringTable.GetText155() + item.Title + StringTable.GetText156() : StringTable.GetText30()
             }).ToArray();
             return JsonSerializer.Serialize(new { ok = true, title = selected, isPlaylist = entries.Count > 1, items });

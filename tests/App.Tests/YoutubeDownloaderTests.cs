@@ -1,0 +1,117 @@
+using App.Resources;
+using App.Stages;
+using Xunit;
+
+namespace App.Tests;
+
+public class YoutubeDownloaderTests : IDisposable
+{
+    // Media types as the page sends them: the default (audio) one and the other one.
+    static readonly string Audio = StringTable.GetText56();
+    static readonly string Video = StringTable.GetText98();
+    const string Link = "https://media.invalid/clip";
+
+    readonly string _dir = Path.Combine(Directory.CreateTempSubdirectory().FullName, "out");
+
+    public void Dispose() => Directory.Delete(Path.GetDirectoryName(_dir)!, true);
+
+    /// <summary>The options as CsharpWebBridge.StartDownload builds them for a free plan.</summary>
+    static DownloadOptions Options(string mediaType, bool skipExisting = false) => new()
+    {
+        Format = mediaType,
+        Bitrate = 256,
+        MaxHeight = 720,
+        EmbedMetadata = false,
+        NormalizeTitles = true,
+        UseNamingTemplate = false,
+        SkipExisting = skipExisting,
+        PreferredCodec = StringTable.GetText163(),
+        SpeedLimit = 2048,
+        KeepOriginalAudio = false,
+        RemoveSponsorSegments = false,
+    };
+
+    /// <summary>An item as CsharpWebBridge.StartDownload queues it.</summary>
+    static MainViewModel Item(string key, string mediaType) => new()
+    {
+        Priority = 1,
+        Title = key,
+        Author = "Song",
+        Description = Link,
+        Category = string.Empty,
+        Theme = mediaType,
+        SelectedItem = Stage.Waiting,
+        Caption = StringTable.GetText151(),
+    };
+
+    [Fact]
+    public async Task SkippedOrCancelledItemEndsSkippedWithNoFileWork()
+    {
+        var skipped = Item("a", Audio);
+        skipped.SelectedItem = Stage.Skipped;
+        var cancelled = Item("b", Audio);
+        cancelled.CancelPending();
+
+        await new YoutubeDownloader().ProcessItemAsync(skipped, _dir, Options(Audio));
+        await new YoutubeDownloader().ProcessItemAsync(cancelled, _dir, Options(Audio));
+
+        Assert.Equal(Stage.Skipped, skipped.SelectedItem);
+        Assert.Equal(Stage.Skipped, cancelled.SelectedItem);
+        Assert.False(Directory.Exists(_dir));
+    }
+
+    [Fact]
+    public async Task FinishedDownloadIsSavedAndThenSkipped()
+    {
+        // A stand-in yt-dlp at the managed install path that writes the file the item expects.
+        var output = Path.Combine(_dir, "Song" + StringTable.GetText31() + StringTable.GetText516());
+        var tool = YtDlpUpdater.GetBinaryPath();
+        Directory.CreateDirectory(Path.GetDirectoryName(tool)!);
+        File.WriteAllText(tool, $"#!/bin/sh\ntouch '{output}'\n");
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var key = Guid.NewGuid().ToString("N");
+        try
+        {
+            var first = Item(key, Video);
+            await new YoutubeDownloader().ProcessItemAsync(first, _dir, Options(Video));
+            Assert.Equal(Stage.Completed, first.SelectedItem);
+            Assert.Equal(output, first.Query);
+
+            var again = Item(key, Video);
+            await new YoutubeDownloader().ProcessItemAsync(again, _dir, Options(Video, skipExisting: true));
+            Assert.Equal(Stage.Skipped, again.SelectedItem);
+            Assert.Equal(100, again.Opacity);
+        }
+        finally
+        {
+            File.Delete(tool);
+        }
+    }
+
+    [Fact]
+    public async Task PausedItemCancelledWhileWaitingEndsSkipped()
+    {
+        var item = Item("c", Audio);
+        var waiting = new TaskCompletionSource();
+        var downloader = new YoutubeDownloader { ContinueCondition = () => { waiting.TrySetResult(); return true; } };
+
+        var run = downloader.ProcessItemAsync(item, _dir, Options(Audio));
+        await waiting.Task;
+        item.CancelPending();
+        await run;
+
+        Assert.Equal(Stage.Skipped, item.SelectedItem);
+    }
+
+    [Fact]
+    public async Task OtherSiteLinkWithoutYtDlpFails()
+    {
+        Assert.False(YoutubeDownloader.HasToolPath);
+        var item = Item("d", Video);
+
+        await new YoutubeDownloader().ProcessItemAsync(item, _dir, Options(Video));
+
+        Assert.Equal(Stage.Failed, item.SelectedItem);
+        Assert.Equal(StringTable.GetText558() + StringTable.GetText379(), item.Caption);
+    }
+}
