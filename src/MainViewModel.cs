@@ -108,11 +108,12 @@ namespace App.Stages
             get => opacity;
             set
             {
-                // Changes of 0.01 or less are neither stored nor announced, so a set from 0.50 to
-                // 0.505 leaves Opacity at 0.50.
-                if (Math.Abs(opacity - value) > 0.01)
+                // Changes of 0.01 or less are stored but not announced, so a set from 0.50 to
+                // 0.505 changes Opacity silently.
+                var old = opacity;
+                opacity = value;
+                if (Math.Abs(old - value) > 0.01)
                 {
-                    opacity = value;
                     // The property name is passed explicitly, which overrides the CallerMemberName
                     // default.
                     OnPropertyChanged(StringTable.GetText178());

@@ -4,7 +4,7 @@ namespace App.Stages;
 
 public partial class ParallelDownloader
 {
-    /// <summary>Progress of a download: bytes at the reporting stream, bytes so far, chunk, chunk count, rate.</summary>
+    /// <summary>Progress of a download: file length, bytes so far, reporting chunk, chunk count, rate.</summary>
     public record ProgressInfo(long Total, long Received, int Chunk, int Parts, double BytesPerSecond);
 
     /// <summary>
@@ -30,7 +30,7 @@ public partial class ParallelDownloader
                 using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
                 resp.EnsureSuccessStatusCode();
                 await using (var fs = new FileStream(tmpPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
-                    await DownloadStreamAsync(resp, fs, ct, info.ChunkStarts[chunkIndex]);
+                    await DownloadStreamAsync(resp, fs, ct, info.ChunkStarts[chunkIndex], chunkIndex, info.ChunkCount);
                 MarkChunkDone(resumePath, info, chunkIndex);
                 return;
             }

@@ -59,6 +59,8 @@ public partial class ParallelDownloader : IDisposable
     public async Task<DownloadResult> DownloadAsync(string url, string destPath, string? referer = null,
                                                     CancellationToken ct = default)
     {
+        // Progress counts only this download's bytes.
+        _progressCounter = _lastProgressBytes = 0;
         var info = await ProbeAsync(url, referer, ct);
 
         var tmpPath = destPath + ".part";
@@ -258,12 +260,14 @@ public partial class ParallelDownloader : IDisposable
         }
     }
 
-    private async Task DownloadStreamAsync(HttpResponseMessage resp, FileStream fs, CancellationToken ct, long startOffset)
+    private async Task DownloadStreamAsync(HttpResponseMessage resp, FileStream fs, CancellationToken ct, long startOffset,
+                                           int chunkI = 0, int parts = 1)
     {
         await using var src = await resp.Content.ReadAsStreamAsync(ct);
         var buf = new byte[BufferSize];
         fs.Position = startOffset;
-        long position = 0;
+        // A ranged reply names the whole file's length; any other reply's body is the whole file.
+        var total = resp.Content.Headers.ContentRange?.Length ?? resp.Content.Headers.ContentLength ?? -1;
         int n;
         while ((n = await src.ReadAsync(buf.AsMemory(), ct)) > 0)
         {
@@ -271,8 +275,7 @@ public partial class ParallelDownloader : IDisposable
             // Flushing every buffer keeps data on disk in step with the progress saved for
             // resuming.
             fs.Flush();
-            position += n;
-            ThrottleProgress(position, n, 0, 1);
+            ThrottleProgress(total, n, chunkI, parts);
         }
     }
 

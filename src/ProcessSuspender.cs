@@ -157,15 +157,23 @@ internal sealed class ProcessSuspender
 
         var descendants = new List<int> { rootPid };
         // The list grows while it is scanned, which yields BFS. The Contains check keeps a parent
-        // link that loops back from adding a PID twice.
+        // link that loops back from adding a PID twice. A process started before its listed parent
+        // is no child of it: its real parent exited and the PID was reused.
         for (int i = 0; i < descendants.Count; i++)
         {
             int current = descendants[i];
             foreach (var (pid, parent) in parentMap)
-                if (parent == current && !descendants.Contains(pid))
+                if (parent == current && !descendants.Contains(pid) && !(StartTime(pid) < StartTime(current)))
                     descendants.Add(pid);
         }
         return descendants;
+    }
+
+    /// <summary>The process's start time, or null when it cannot be read.</summary>
+    static DateTime? StartTime(int pid)
+    {
+        try { using var p = Process.GetProcessById(pid); return p.StartTime; }
+        catch { return null; }
     }
 
     static bool SuspendOne(int pid)

@@ -347,8 +347,9 @@ public class YoutubeDownloader
             var resolved = false;
             if (IsYoutubeUrl(item.Description))
             {
-                // The direct lookup is tried first; cancellation is passed on, but any other
-                // failure is swallowed so the yt-dlp lookup below can try instead.
+                // The direct lookup is tried first; any failure, a time-out included, is swallowed
+                // so the yt-dlp lookup below can try instead, and a cancellation reaches the
+                // guarded block below, which marks the item.
                 try
                 {
                     var video = await Youtube.Videos.GetAsync(StripUrlParameters(item.Description.Trim()), token);
@@ -365,10 +366,6 @@ public class YoutubeDownloader
                     }
                     resolved = true;
                 }
-                catch (OperationCanceledException)
-                {
-                    throw;
-                }
                 catch
                 {
                 }
@@ -383,7 +380,7 @@ public class YoutubeDownloader
                 {
                     var json = await RunCommandAsync(
                         string.Concat(StringTable.GetText526(), SanitizeArgument(StripUrlParameters(item.Description)), StringTable.GetText112()),
-                        TimeSpan.FromSeconds(60));
+                        TimeSpan.FromSeconds(60), token);
                     using var document = JsonDocument.Parse(json);
                     var root = document.RootElement;
                     var id = GetString(root, StringTable.GetText114());
@@ -901,11 +898,12 @@ public class YoutubeDownloader
     }
 
     /// <summary>Runs yt-dlp with a timeout and returns its standard output.</summary>
-    private static async Task<string> RunCommandAsync(string arguments, TimeSpan timeout)
+    private static async Task<string> RunCommandAsync(string arguments, TimeSpan timeout, CancellationToken ct = default)
     {
-        // The timeout cancels the process through the token, so a hung query surfaces as a
+        // The timeout or the caller's token cancels the process, so a hung query surfaces as a
         // cancellation, not as a normal result.
-        using var timeoutSource = new CancellationTokenSource(timeout);
+        using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeoutSource.CancelAfter(timeout);
         var output = new StringBuilder();
         var errors = new StringBuilder();
         var result = await Cli.Wrap(GetToolPath())

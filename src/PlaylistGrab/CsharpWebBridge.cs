@@ -64,12 +64,9 @@ public class CsharpWebBridge
 
     private void SaveConfig(JsonObject config)
     {
-        try
-        {
-            _appConfig = config;
-            File.WriteAllText(_configPath, config.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-        }
-        catch { }
+        // A failed write is passed on, so Call answers the page with the error.
+        _appConfig = config;
+        File.WriteAllText(_configPath, config.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 
     /// <summary>
@@ -669,18 +666,24 @@ public class CsharpWebBridge
                 {
                     // The batch task reads _items without the lock; StartDownload clears and
                     // refills that list, but only while no batch is running, because the status
-                    // guard rejects a second start until this task sets a non-running status.
+                    // guard rejects a second start until this task or StopDownload sets a
+                    // non-running status.
                     await Task.WhenAll(_items.Where(item => !cts.Token.IsCancellationRequested).Select(item => downloader.ProcessItemAsync(item, outputDirectory, options, cts.Token)).ToList());
+                    // A stopped batch that ends after a newer one started leaves that batch's
+                    // status and pause flag alone.
+                    if (!ReferenceEquals(_queue, downloader)) return;
                     _batchStatus = StringTable.GetText413();
                     _batchProgressText = StringTable.GetText576();
                 }
                 catch (OperationCanceledException)
                 {
+                    if (!ReferenceEquals(_queue, downloader)) return;
                     _batchStatus = StringTable.GetText49();
                     _batchProgressText = StringTable.GetText577();
                 }
                 catch (Exception ex)
                 {
+                    if (!ReferenceEquals(_queue, downloader)) return;
                     _batchStatus = StringTable.GetText241();
                     _batchProgressText = StringTable.GetText578() + ex.Message;
                 }
@@ -694,8 +697,11 @@ public class CsharpWebBridge
                         // The downloader is unpaused before it is dropped so nothing stays blocked
                         // on ContinueCondition after the batch ends.
                         downloader.SetPaused(false);
-                        if (ReferenceEquals(_queue, downloader)) _queue = null;
-                        _paused = false;
+                        if (ReferenceEquals(_queue, downloader))
+                        {
+                            _queue = null;
+                            _paused = false;
+                        }
                     }
                 }
             });
@@ -728,7 +734,7 @@ public class CsharpWebBridge
         _paused = false;
         _cts?.Cancel();
         // The status is set to stopped at once; the batch task will overwrite it again when it
-        // finishes.
+        // finishes, unless a newer batch has started by then.
         _batchStatus = StringTable.GetText49();
         _batchProgressText = StringTable.GetText175();
         return JsonSerializer.Serialize(new { ok = true });

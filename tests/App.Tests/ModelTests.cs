@@ -13,17 +13,17 @@ public class MainViewModelTests
     }
 
     [Fact]
-    public void SmallOpacityChangesAreNeitherStoredNorAnnounced()
+    public void SmallOpacityChangesAreStoredButNotAnnounced()
     {
         var item = new MainViewModel { Opacity = 50 };
         var names = Announced(item);
 
         item.Opacity = 50.01;
-        Assert.Equal(50, item.Opacity);
+        Assert.Equal(50.01, item.Opacity);
         Assert.Empty(names);
 
-        item.Opacity = 50.02;
-        Assert.Equal(50.02, item.Opacity);
+        item.Opacity = 50.05;
+        Assert.Equal(50.05, item.Opacity);
         Assert.Single(names);
     }
 

@@ -104,6 +104,23 @@ public class YoutubeDownloaderTests : IDisposable
     }
 
     [Fact]
+    public async Task CancelledDuringMetadataLookupEndsFailed()
+    {
+        // A site link (it holds the site marker) whose item has no title yet, so the direct
+        // metadata lookup runs first, with the batch already cancelled.
+        var item = Item("e", Audio);
+        item.Author = string.Empty;
+        item.Description = "https://www.youtube.com/watch?v=dQw4w9WgXcQ&m=" + StringTable.GetText380();
+        using var batch = new CancellationTokenSource();
+        batch.Cancel();
+
+        await new YoutubeDownloader().ProcessItemAsync(item, _dir, Options(Audio), batch.Token);
+
+        Assert.Equal(Stage.Failed, item.SelectedItem);
+        Assert.Equal(StringTable.GetText557(), item.Caption);
+    }
+
+    [Fact]
     public async Task OtherSiteLinkWithoutYtDlpFails()
     {
         Assert.False(YoutubeDownloader.HasToolPath);
