@@ -8,9 +8,9 @@ namespace App.Stages
 {
     public class MainViewModel : INotifyPropertyChanged
     {
-        private double opacity;
-        private Stage selectedItem;
-        private string query;
+        private double progress;
+        private Stage stage;
+        private string outputPath;
         private string caption = StringTable.GetText182();
         private string subtitle = StringTable.GetText30();
         /// <summary>
@@ -18,24 +18,30 @@ namespace App.Stages
         /// the life of this view model.
         /// </summary>
         private readonly CancellationTokenSource _abortCts = new CancellationTokenSource();
-        private int priority = 1;
+        private int number = 1;
+        private string id = string.Empty;
         private string title = string.Empty;
-        private string author = string.Empty;
-        private string description = string.Empty;
-        private string category = string.Empty;
-        private string tag = string.Empty;
-        private string notes = string.Empty;
-        private string theme = StringTable.GetText56();
-        private string locale = StringTable.GetText58();
+        private string url = string.Empty;
+        private string thumbnail = string.Empty;
+        private string channel = string.Empty;
+        private string duration = string.Empty;
+        private string format = StringTable.GetText56();
+        private string quality = StringTable.GetText58();
 
         /// <summary>
-        /// This property and the ones up to Query do not raise PropertyChanged, so a bound view
+        /// This property and the ones up to OutputPath do not raise PropertyChanged, so a bound view
         /// shows a new value only when it reads the property again.
         /// </summary>
-        public int Priority
+        public int Number
         { 
-            get => priority;
-            set => priority = value;
+            get => number;
+            set => number = value;
+        }
+
+        public string Id
+        { 
+            get => id;
+            set => id = value;
         }
 
         public string Title
@@ -44,52 +50,46 @@ namespace App.Stages
             set => title = value;
         }
 
-        public string Author
+        public string Url
         { 
-            get => author;
-            set => author = value;
+            get => url;
+            set => url = value;
         }
 
-        public string Description
+        public string Thumbnail
         { 
-            get => description;
-            set => description = value;
+            get => thumbnail;
+            set => thumbnail = value;
         }
 
-        public string Category
+        public string Channel
         { 
-            get => category;
-            set => category = value;
+            get => channel;
+            set => channel = value;
         }
 
-        public string Tag
-        { 
-            get => tag;
-            set => tag = value;
-        }
-
-        public string Notes
+        public string Duration
         {
-            get => notes;
-            set => notes = value;
+            get => duration;
+            set => duration = value;
         }
 
-        public string Theme
+        public string Format
         {
-            get => theme;
-            set => theme = value;
+            get => format;
+            set => format = value;
         }
 
-        public string Locale
+        public string Quality
         {
-            get => locale;
-            set => locale = value;
+            get => quality;
+            set => quality = value;
         }
 
-        public string Query
+        public string OutputPath
         {
-            get => query;
-            set => query = value;
+            get => outputPath;
+            set => outputPath = value;
         }
 
         /// <summary>
@@ -103,15 +103,15 @@ namespace App.Stages
             try { _abortCts.Cancel(); } catch { }
         }
 
-        public double Opacity
+        public double Progress
         {
-            get => opacity;
+            get => progress;
             set
             {
                 // Changes of 0.01 or less are stored but not announced, so a set from 0.50 to
-                // 0.505 changes Opacity silently.
-                var old = opacity;
-                opacity = value;
+                // 0.505 changes Progress silently.
+                var old = progress;
+                progress = value;
                 if (Math.Abs(old - value) > 0.01)
                 {
                     // The property name is passed explicitly, which overrides the CallerMemberName
@@ -147,16 +147,16 @@ namespace App.Stages
             }
         }
 
-        public Stage SelectedItem
+        public Stage Stage
         {
-            get => selectedItem;
+            get => stage;
             set
             {
                 // Compared with the != operator of Stage, so setting an equal item raises no
                 // notification.
-                if (selectedItem != value)
+                if (stage != value)
                 {
-                    selectedItem = value;
+                    stage = value;
                     OnPropertyChanged(StringTable.GetText181());
                 }
             }

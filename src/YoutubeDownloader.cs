@@ -159,7 +159,7 @@ public class YoutubeDownloader
     {
         var results = new List<MainViewModel>();
 
-        // Priority is 1-based in the order results arrive.
+        // Number is 1-based in the order results arrive.
         void AddResult(string id, string? title, string? channel, TimeSpan? duration)
         {
             var name = title ?? StringTable.GetText401();
@@ -169,16 +169,16 @@ public class YoutubeDownloader
             }
             results.Add(new MainViewModel
             {
-                Priority = results.Count + 1,
-                Title = id,
-                Author = name,
-                Description = StringTable.GetText149() + id,
-                Category = StringTable.GetText155() + id + StringTable.GetText156(),
-                Tag = channel ?? StringTable.GetText30(),
-                Notes = duration.HasValue && duration.Value > TimeSpan.Zero
+                Number = results.Count + 1,
+                Id = id,
+                Title = name,
+                Url = StringTable.GetText149() + id,
+                Thumbnail = StringTable.GetText155() + id + StringTable.GetText156(),
+                Channel = channel ?? StringTable.GetText30(),
+                Duration = duration.HasValue && duration.Value > TimeSpan.Zero
                     ? FormatDuration(duration.Value.TotalSeconds)
                     : StringTable.GetText30(),
-                Theme = options.Format,
+                Format = options.Format,
                 Caption = StringTable.GetText402()
             });
         }
@@ -271,14 +271,14 @@ public class YoutubeDownloader
                 var url = ResolveThumbnailUrl(entry, id, target);
                 results.Add(new MainViewModel
                 {
-                    Priority = index++,
-                    Title = id,
-                    Author = title,
-                    Description = url,
-                    Category = ResolveChannelUrl(entry, id, url),
-                    Tag = GetString(entry, StringTable.GetText527()) ?? GetString(entry, StringTable.GetText528()) ?? StringTable.GetText30(),
-                    Notes = FormatDuration(GetDouble(entry, StringTable.GetText529())),
-                    Theme = options.Format,
+                    Number = index++,
+                    Id = id,
+                    Title = title,
+                    Url = url,
+                    Thumbnail = ResolveChannelUrl(entry, id, url),
+                    Channel = GetString(entry, StringTable.GetText527()) ?? GetString(entry, StringTable.GetText528()) ?? StringTable.GetText30(),
+                    Duration = FormatDuration(GetDouble(entry, StringTable.GetText529())),
+                    Format = options.Format,
                     Caption = StringTable.GetText402()
                 });
                 // The 20-result limit applies only to searches, matching the direct path.
@@ -302,14 +302,14 @@ public class YoutubeDownloader
             var singleUrl = ResolveThumbnailUrl(root, singleId, target);
             results.Add(new MainViewModel
             {
-                Priority = 1,
-                Title = singleId,
-                Author = singleTitle,
-                Description = singleUrl,
-                Category = ResolveChannelUrl(root, singleId, singleUrl),
-                Tag = GetString(root, StringTable.GetText527()) ?? GetString(root, StringTable.GetText528()) ?? StringTable.GetText30(),
-                Notes = FormatDuration(GetDouble(root, StringTable.GetText529())),
-                Theme = options.Format,
+                Number = 1,
+                Id = singleId,
+                Title = singleTitle,
+                Url = singleUrl,
+                Thumbnail = ResolveChannelUrl(root, singleId, singleUrl),
+                Channel = GetString(root, StringTable.GetText527()) ?? GetString(root, StringTable.GetText528()) ?? StringTable.GetText30(),
+                Duration = FormatDuration(GetDouble(root, StringTable.GetText529())),
+                Format = options.Format,
                 Caption = StringTable.GetText402()
             });
         }
@@ -325,9 +325,9 @@ public class YoutubeDownloader
     {
         // An item already marked skipped or aborted ends here before any network or file work, and
         // keeps the skipped state.
-        if (item.SelectedItem == Stage.Skipped || item.AbortSignal.IsCancellationRequested)
+        if (item.Stage == Stage.Skipped || item.AbortSignal.IsCancellationRequested)
         {
-            item.SelectedItem = Stage.Skipped;
+            item.Stage = Stage.Skipped;
             item.Caption = StringTable.GetText524();
             return;
         }
@@ -340,29 +340,29 @@ public class YoutubeDownloader
         // Metadata is looked up again only when the title is missing or still carries the
         // placeholder prefix, or the channel is missing; otherwise the values from the search are
         // kept.
-        if (string.IsNullOrEmpty(item.Author)
-            || item.Author.StartsWith(StringTable.GetText525(), StringComparison.Ordinal)
-            || string.IsNullOrEmpty(item.Tag))
+        if (string.IsNullOrEmpty(item.Title)
+            || item.Title.StartsWith(StringTable.GetText525(), StringComparison.Ordinal)
+            || string.IsNullOrEmpty(item.Channel))
         {
             var resolved = false;
-            if (IsYoutubeUrl(item.Description))
+            if (IsYoutubeUrl(item.Url))
             {
                 // The direct lookup is tried first; any failure, a time-out included, is swallowed
                 // so the yt-dlp lookup below can try instead, and a cancellation reaches the
                 // guarded block below, which marks the item.
                 try
                 {
-                    var video = await Youtube.Videos.GetAsync(StripUrlParameters(item.Description.Trim()), token);
-                    item.Title = video.Id;
-                    item.Author = options.NormalizeTitles ? TextTranslator.Translate(video.Title) : video.Title;
-                    item.Tag = video.Author.ChannelTitle;
+                    var video = await Youtube.Videos.GetAsync(StripUrlParameters(item.Url.Trim()), token);
+                    item.Id = video.Id;
+                    item.Title = options.NormalizeTitles ? TextTranslator.Translate(video.Title) : video.Title;
+                    item.Channel = video.Author.ChannelTitle;
                     if (video.Duration.HasValue && video.Duration.Value > TimeSpan.Zero)
                     {
-                        item.Notes = FormatDuration(video.Duration.Value.TotalSeconds);
+                        item.Duration = FormatDuration(video.Duration.Value.TotalSeconds);
                     }
-                    if (string.IsNullOrEmpty(item.Category))
+                    if (string.IsNullOrEmpty(item.Thumbnail))
                     {
-                        item.Category = $"{StringTable.GetText155()}{video.Id}{StringTable.GetText156()}";
+                        item.Thumbnail = $"{StringTable.GetText155()}{video.Id}{StringTable.GetText156()}";
                     }
                     resolved = true;
                 }
@@ -379,32 +379,32 @@ public class YoutubeDownloader
                 try
                 {
                     var json = await RunCommandAsync(
-                        string.Concat(StringTable.GetText526(), SanitizeArgument(StripUrlParameters(item.Description)), StringTable.GetText112()),
+                        string.Concat(StringTable.GetText526(), SanitizeArgument(StripUrlParameters(item.Url)), StringTable.GetText112()),
                         TimeSpan.FromSeconds(60), token);
                     using var document = JsonDocument.Parse(json);
                     var root = document.RootElement;
                     var id = GetString(root, StringTable.GetText114());
                     if (!string.IsNullOrEmpty(id))
                     {
-                        item.Title = id;
+                        item.Id = id;
                     }
                     var title = GetString(root, StringTable.GetText115());
                     if (!string.IsNullOrEmpty(title))
                     {
-                        item.Author = options.NormalizeTitles ? TextTranslator.Translate(title) : title;
+                        item.Title = options.NormalizeTitles ? TextTranslator.Translate(title) : title;
                     }
                     // Falls back through two JSON fields and then keeps the existing channel, so a
                     // missing field never clears a known value.
-                    item.Tag = GetString(root, StringTable.GetText527()) ?? GetString(root, StringTable.GetText528()) ?? item.Tag;
+                    item.Channel = GetString(root, StringTable.GetText527()) ?? GetString(root, StringTable.GetText528()) ?? item.Channel;
                     var seconds = GetDouble(root, StringTable.GetText529());
                     if (seconds.HasValue)
                     {
-                        item.Notes = FormatDuration(seconds);
+                        item.Duration = FormatDuration(seconds);
                     }
                     var thumbnail = GetString(root, StringTable.GetText406());
                     if (!string.IsNullOrEmpty(thumbnail))
                     {
-                        item.Category = thumbnail;
+                        item.Thumbnail = thumbnail;
                     }
                 }
                 catch
@@ -415,11 +415,11 @@ public class YoutubeDownloader
 
         // The check uses the id and format, not the output file name, so a renamed or retitled
         // item still counts as saved.
-        if (options.SkipExisting && PageStore.Instance.FileExists(item.Title, item.Theme))
+        if (options.SkipExisting && PageStore.Instance.FileExists(item.Id, item.Format))
         {
-            item.SelectedItem = Stage.Skipped;
+            item.Stage = Stage.Skipped;
             item.Caption = StringTable.GetText530();
-            item.Opacity = 100;
+            item.Progress = 100;
             item.Subtitle = StringTable.GetText531();
             return;
         }
@@ -431,28 +431,28 @@ public class YoutubeDownloader
             try
             {
                 Directory.CreateDirectory(outputFolder);
-                var duration = ParseDuration(item.Notes);
+                var duration = ParseDuration(item.Duration);
                 // The name is built from the possibly just-resolved title, which is why this comes
                 // after the metadata step; characters invalid in file names are replaced rather
                 // than removed.
                 var fileName = options.UseNamingTemplate
-                    ? FileNaming.Build(item.Priority, item.Author,
-                        item.Theme.Equals(StringTable.GetText56(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetText127() : StringTable.GetText532())
+                    ? FileNaming.Build(item.Number, item.Title,
+                        item.Format.Equals(StringTable.GetText56(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetText127() : StringTable.GetText532())
                     : string.Concat(
-                        string.Join(StringTable.GetText28(), item.Author.Split(Path.GetInvalidFileNameChars())),
+                        string.Join(StringTable.GetText28(), item.Title.Split(Path.GetInvalidFileNameChars())),
                         StringTable.GetText31(),
-                        item.Theme.Equals(StringTable.GetText56(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetText121() : StringTable.GetText516());
+                        item.Format.Equals(StringTable.GetText56(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetText121() : StringTable.GetText516());
                 var outputPath = Path.Combine(outputFolder, fileName);
 
                 // The wait can be long, so the skip and abort state is checked again afterwards;
                 // throwing here reuses the cancellation handling below to mark the item skipped.
                 await WaitWhileConditionAsync(token);
-                if (item.SelectedItem == Stage.Skipped || item.AbortSignal.IsCancellationRequested)
+                if (item.Stage == Stage.Skipped || item.AbortSignal.IsCancellationRequested)
                 {
                     throw new OperationCanceledException(item.AbortSignal);
                 }
 
-                item.SelectedItem = Stage.Downloading;
+                item.Stage = Stage.Downloading;
                 item.Caption = StringTable.GetText533();
 
                 // A download slot is held only for the download itself and released before
@@ -463,12 +463,12 @@ public class YoutubeDownloader
                 {
                     // Quotes and leading dashes are stripped before the URL goes on the yt-dlp
                     // command line.
-                    var url = SanitizeArgument(item.Description);
-                    if (item.Theme.Equals(StringTable.GetText56(), StringComparison.OrdinalIgnoreCase))
+                    var url = SanitizeArgument(item.Url);
+                    if (item.Format.Equals(StringTable.GetText56(), StringComparison.OrdinalIgnoreCase))
                     {
                         // The direct stream download is used only when no codec is preferred and
                         // sponsor segments are kept, or when there is no yt-dlp to fall back to.
-                        if (IsYoutubeUrl(item.Description) && (CanUseNativeDownloader(item, options) || !HasToolPath))
+                        if (IsYoutubeUrl(item.Url) && (CanUseNativeDownloader(item, options) || !HasToolPath))
                         {
                             try
                             {
@@ -493,7 +493,7 @@ public class YoutubeDownloader
                             // apart and gives the wildcard cleanup a prefix that matches only this
                             // attempt's files.
                             var template = Path.Combine(outputFolder,
-                                $"{StringTable.GetText521()}{item.Title}{StringTable.GetText28()}{Guid.NewGuid().ToString(StringTable.GetText153())}{StringTable.GetText535()}");
+                                $"{StringTable.GetText521()}{item.Id}{StringTable.GetText28()}{Guid.NewGuid().ToString(StringTable.GetText153())}{StringTable.GetText535()}");
                             try
                             {
                                 await RunWithProgressAsync(item, string.Concat(
@@ -517,7 +517,7 @@ public class YoutubeDownloader
                     else
                     {
                         var downloaded = false;
-                        if (IsYoutubeUrl(item.Description) && (CanUseNativeDownloader(item, options) || !HasToolPath))
+                        if (IsYoutubeUrl(item.Url) && (CanUseNativeDownloader(item, options) || !HasToolPath))
                         {
                             try
                             {
@@ -595,14 +595,14 @@ public class YoutubeDownloader
                     // was just kept.
                     audioPath = null;
                     // Stays just short of 100 until the completed state is set below.
-                    item.Opacity = 99;
+                    item.Progress = 99;
                 }
                 else if (audioPath != null)
                 {
                     // Pausing is honoured again between download and conversion, since conversion
                     // is a separate long step.
                     await WaitWhileConditionAsync(token);
-                    item.SelectedItem = Stage.Converting;
+                    item.Stage = Stage.Converting;
                     item.Subtitle = StringTable.GetText552();
                     var conversionProgress = CreateFFmpegProgress(item, 90, 99, duration,
                         $"{StringTable.GetText553()}{options.Bitrate}{StringTable.GetText160()}");
@@ -613,7 +613,7 @@ public class YoutubeDownloader
                     {
                         try
                         {
-                            thumbnailPath = await DownloadThumbnailAsync(item.Title, outputFolder, token);
+                            thumbnailPath = await DownloadThumbnailAsync(item.Id, outputFolder, token);
                         }
                         catch
                         {
@@ -629,8 +629,8 @@ public class YoutubeDownloader
                             audioPath,
                             outputPath,
                             options.Bitrate,
-                            options.EmbedMetadata ? item.Author : null,
-                            options.EmbedMetadata ? item.Tag : null,
+                            options.EmbedMetadata ? item.Title : null,
+                            options.EmbedMetadata ? item.Channel : null,
                             thumbnailPath,
                             conversionProgress,
                             token,
@@ -647,17 +647,17 @@ public class YoutubeDownloader
                 // is the final proof of success.
                 if (!File.Exists(outputPath))
                 {
-                    item.SelectedItem = Stage.Failed;
+                    item.Stage = Stage.Failed;
                     item.Caption = StringTable.GetText554();
                     return;
                 }
 
-                item.Query = outputPath;
+                item.OutputPath = outputPath;
                 // The entry is saved only after the file is confirmed, which is what the skip
                 // check above relies on.
-                PageStore.Instance.SaveEntry(item.Title, item.Author, item.Query, item.Category, item.Theme);
-                item.Opacity = 100;
-                item.SelectedItem = Stage.Completed;
+                PageStore.Instance.SaveEntry(item.Id, item.Title, item.OutputPath, item.Thumbnail, item.Format);
+                item.Progress = 100;
+                item.Stage = Stage.Completed;
                 item.Caption = StringTable.GetText555();
                 item.Subtitle = StringTable.GetText556();
             }
@@ -665,20 +665,20 @@ public class YoutubeDownloader
             {
                 // A cancellation caused by the item's own abort or skip is reported as skipped;
                 // one caused only by the caller's token is reported as a failure.
-                if (item.AbortSignal.IsCancellationRequested || item.SelectedItem == Stage.Skipped)
+                if (item.AbortSignal.IsCancellationRequested || item.Stage == Stage.Skipped)
                 {
-                    item.SelectedItem = Stage.Skipped;
+                    item.Stage = Stage.Skipped;
                     item.Caption = StringTable.GetText524();
                 }
                 else
                 {
-                    item.SelectedItem = Stage.Failed;
+                    item.Stage = Stage.Failed;
                     item.Caption = StringTable.GetText557();
                 }
             }
             catch (Exception ex)
             {
-                item.SelectedItem = Stage.Failed;
+                item.Stage = Stage.Failed;
                 item.Caption = string.Concat(StringTable.GetText558(), ex.Message);
             }
         }
@@ -760,7 +760,7 @@ public class YoutubeDownloader
             }
             lastUpdate = now;
             var percent = progressStart + (progressEnd - progressStart) * Math.Min(1, fraction);
-            item.Opacity = Math.Round(percent, 1);
+            item.Progress = Math.Round(percent, 1);
             item.Caption = $"{StringTable.GetText517()}{Math.Round(percent, 0)}{StringTable.GetText518()}";
         });
     }
@@ -775,13 +775,12 @@ public class YoutubeDownloader
         double progressEnd,
         CancellationToken ct)
     {
-        // Title holds the video id here.
-        var manifest = await Youtube.Videos.Streams.GetManifestAsync(item.Title, ct);
+        var manifest = await Youtube.Videos.Streams.GetManifestAsync(item.Id, ct);
         var audioStream = manifest.GetAudioOnlyStreams().GetWithHighestBitrate()
             ?? throw new InvalidOperationException(StringTable.GetText520());
 
         var audioPath = Path.Combine(outputFolder,
-            $"{StringTable.GetText521()}{item.Title}{StringTable.GetText28()}{Guid.NewGuid().ToString(StringTable.GetText153())}{StringTable.GetText31()}{audioStream.Container.Name}");
+            $"{StringTable.GetText521()}{item.Id}{StringTable.GetText28()}{Guid.NewGuid().ToString(StringTable.GetText153())}{StringTable.GetText31()}{audioStream.Container.Name}");
         // The stream size is shown before the download starts.
         item.Subtitle = $"{audioStream.Size.MegaBytes.ToString(StringTable.GetText522())}{StringTable.GetText523()}";
 
@@ -823,7 +822,7 @@ public class YoutubeDownloader
         TimeSpan duration,
         CancellationToken ct)
     {
-        var manifest = await Youtube.Videos.Streams.GetManifestAsync(item.Title, ct);
+        var manifest = await Youtube.Videos.Streams.GetManifestAsync(item.Id, ct);
 
         // Picks the tallest video within the height limit, then the preferred container, then the
         // highest bitrate.
@@ -841,9 +840,9 @@ public class YoutubeDownloader
         if (videoStream != null && audioStream != null)
         {
             var videoPath = Path.Combine(outputFolder,
-                $"{StringTable.GetText563()}{item.Title}{StringTable.GetText28()}{Guid.NewGuid().ToString(StringTable.GetText153())}{StringTable.GetText31()}{videoStream.Container.Name}");
+                $"{StringTable.GetText563()}{item.Id}{StringTable.GetText28()}{Guid.NewGuid().ToString(StringTable.GetText153())}{StringTable.GetText31()}{videoStream.Container.Name}");
             var audioPath = Path.Combine(outputFolder,
-                $"{StringTable.GetText564()}{item.Title}{StringTable.GetText28()}{Guid.NewGuid().ToString(StringTable.GetText153())}{StringTable.GetText31()}{audioStream.Container.Name}");
+                $"{StringTable.GetText564()}{item.Id}{StringTable.GetText28()}{Guid.NewGuid().ToString(StringTable.GetText153())}{StringTable.GetText31()}{audioStream.Container.Name}");
 
             try
             {
@@ -852,7 +851,7 @@ public class YoutubeDownloader
                 await Youtube.Videos.Streams.DownloadAsync(videoStream, videoPath, CreateStreamProgress(item, 0, progressEnd * 0.8), ct);
                 await Youtube.Videos.Streams.DownloadAsync(audioStream, audioPath, CreateStreamProgress(item, progressEnd * 0.8, progressEnd), ct);
 
-                item.SelectedItem = Stage.Converting;
+                item.Stage = Stage.Converting;
                 item.Subtitle = StringTable.GetText565();
                 var ffmpegProgress = CreateFFmpegProgress(item, progressEnd, 99, duration, StringTable.GetText566());
                 await MediaTools.MergeAudioAsync(videoPath, audioPath, outputPath, ffmpegProgress, ct, _processes.AddProcess, _processes.RemoveProcess);
@@ -1024,7 +1023,7 @@ public class YoutubeDownloader
             var now = DateTime.UtcNow;
             if ((now - lastUpdate).TotalSeconds >= 0.3 || fraction >= 1)
             {
-                item.Opacity = Math.Round(percent, 1);
+                item.Progress = Math.Round(percent, 1);
                 var speed = YtDlpSpeedRegex.Match(line);
                 // When a line has no speed, the previous speed text is kept.
                 item.Subtitle = speed.Success ? speed.Groups[1].Value.Trim() : item.Subtitle;
@@ -1046,7 +1045,7 @@ public class YoutubeDownloader
             var now = DateTime.UtcNow;
             if ((now - lastUpdate).TotalSeconds >= 0.3 || fraction >= 1)
             {
-                item.Opacity = Math.Round(percent, 1);
+                item.Progress = Math.Round(percent, 1);
                 item.Caption = $"{label}{StringTable.GetText519()}{Math.Round(percent, 0)}{StringTable.GetText518()}";
                 lastUpdate = now;
             }

@@ -457,16 +457,16 @@ public class CsharpWebBridge
             var entries = Task.Run(() => downloader.SearchAsync(query, options, playlist)).GetAwaiter().GetResult();
             if (entries.Count == 0) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText141() });
             // A single result uses its own title, and several results use a count label instead.
-            var selected = entries.Count <= 1 ? entries[0].Author : $"{StringTable.GetText142()}{entries.Count}{StringTable.GetText143()}";
+            var selected = entries.Count <= 1 ? entries[0].Title : $"{StringTable.GetText142()}{entries.Count}{StringTable.GetText143()}";
             var items = entries.Select((item, index) => new
             {
                 index = index + 1,
-                title = item.Author,
-                id = item.Title,
-                url = item.Description,
-                duration = item.Notes,
-                channel = item.Tag,
-                thumbnail = !string.IsNullOrEmpty(item.Category) ? item.Category : YoutubeDownloader.IsYoutubeUrl(item.Description) ? StringTable.GetText155() + item.Title + StringTable.GetText156() : StringTable.GetText30()
+                title = item.Title,
+                id = item.Id,
+                url = item.Url,
+                duration = item.Duration,
+                channel = item.Channel,
+                thumbnail = !string.IsNullOrEmpty(item.Thumbnail) ? item.Thumbnail : YoutubeDownloader.IsYoutubeUrl(item.Url) ? StringTable.GetText155() + item.Id + StringTable.GetText156() : StringTable.GetText30()
             }).ToArray();
             return JsonSerializer.Serialize(new { ok = true, title = selected, isPlaylist = entries.Count > 1, items });
         }
@@ -516,7 +516,7 @@ public class CsharpWebBridge
             // Clearing here drops the previous batch's rows from GetProgress even when this
             // request is rejected below.
             _items.Clear();
-            var priority = 1;
+            var number = 1;
             foreach (var entry in entries)
             {
                 var key = entry.TryGetProperty(StringTable.GetText114(), out var keyValue) ? keyValue.GetString() ?? StringTable.GetText30() : StringTable.GetText30();
@@ -527,13 +527,13 @@ public class CsharpWebBridge
                 var thumbnail = entry.TryGetProperty(StringTable.GetText150(), out var thumbnailValue) ? thumbnailValue.GetString() ?? StringTable.GetText30() : StringTable.GetText30();
                 _items.Add(new MainViewModel
                 {
-                    Priority = priority++,
-                    Title = key,
-                    Author = title,
-                    Description = url,
-                    Category = thumbnail,
-                    Theme = mediaType,
-                    SelectedItem = Stage.Waiting,
+                    Number = number++,
+                    Id = key,
+                    Title = title,
+                    Url = url,
+                    Thumbnail = thumbnail,
+                    Format = mediaType,
+                    Stage = Stage.Waiting,
                     Caption = StringTable.GetText151()
                 });
             }
@@ -570,13 +570,13 @@ public class CsharpWebBridge
                     if (string.IsNullOrEmpty(videoId)) videoId = Guid.NewGuid().ToString(StringTable.GetText153()).Substring(0, 8);
                     _items.Add(new MainViewModel
                     {
-                        Priority = priority++,
-                        Title = videoId,
-                        Author = StringTable.GetText154(),
-                        Description = url,
-                        Category = YoutubeDownloader.IsYoutubeUrl(url) ? StringTable.GetText155() + videoId + StringTable.GetText156() : StringTable.GetText30(),
-                        Theme = mediaType,
-                        SelectedItem = Stage.Waiting,
+                        Number = number++,
+                        Id = videoId,
+                        Title = StringTable.GetText154(),
+                        Url = url,
+                        Thumbnail = YoutubeDownloader.IsYoutubeUrl(url) ? StringTable.GetText155() + videoId + StringTable.GetText156() : StringTable.GetText30(),
+                        Format = mediaType,
+                        Stage = Stage.Waiting,
                         Caption = StringTable.GetText151()
                     });
                 }
@@ -585,7 +585,7 @@ public class CsharpWebBridge
             if (_items.Count == 0) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText157() });
             // Non-YouTube links need the external tool; one such link without a tool path rejects
             // the whole batch.
-            if (!YoutubeDownloader.HasToolPath && _items.Any(item => !YoutubeDownloader.IsYoutubeUrl(item.Description))) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText139(), hint = StringTable.GetText140() });
+            if (!YoutubeDownloader.HasToolPath && _items.Any(item => !YoutubeDownloader.IsYoutubeUrl(item.Url))) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText139(), hint = StringTable.GetText140() });
             // Free plans may queue only one item per batch.
             if (!premium && _items.Count > 1) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText158() });
 
@@ -599,7 +599,7 @@ public class CsharpWebBridge
             // The label shows the bitrate for the default media type and the height for any other
             // type.
             var qualityLabel = !mediaType.Equals(StringTable.GetText56(), StringComparison.OrdinalIgnoreCase) ? $"{videoHeight}{StringTable.GetText159()}" : $"{audioBitrate}{StringTable.GetText160()}";
-            foreach (var item in _items) item.Locale = qualityLabel;
+            foreach (var item in _items) item.Quality = qualityLabel;
 
             var remaining = premium ? 9999 : LicenseManager.GetInstance().GetRemainingUsage(5);
             // Usage is consumed only after every other check has passed, so rejected requests cost
@@ -748,10 +748,10 @@ public class CsharpWebBridge
     {
         lock (_stateLock)
         {
-            var item = _items.FirstOrDefault(entry => entry.Title == key);
+            var item = _items.FirstOrDefault(entry => entry.Id == key);
             if (item != null)
             {
-                item.SelectedItem = Stage.Stopped;
+                item.Stage = Stage.Stopped;
                 item.Caption = StringTable.GetText176();
                 item.CancelPending();
             }
@@ -771,13 +771,13 @@ public class CsharpWebBridge
             _pendingClipboardTextValue = StringTable.GetText30();
             var items = _items.Select(item => new
             {
-                id = item.Title,
-                key = item.Title,
-                title = item.Author,
-                format = item.Theme + StringTable.GetText410() + item.Locale,
-                url = item.Description,
-                thumbnail = !string.IsNullOrEmpty(item.Category) ? item.Category : YoutubeDownloader.IsYoutubeUrl(item.Description) ? StringTable.GetText155() + item.Title + StringTable.GetText156() : StringTable.GetText30(),
-                status = item.SelectedItem switch
+                id = item.Id,
+                key = item.Id,
+                title = item.Title,
+                format = item.Format + StringTable.GetText410() + item.Quality,
+                url = item.Url,
+                thumbnail = !string.IsNullOrEmpty(item.Thumbnail) ? item.Thumbnail : YoutubeDownloader.IsYoutubeUrl(item.Url) ? StringTable.GetText155() + item.Id + StringTable.GetText156() : StringTable.GetText30(),
+                status = item.Stage switch
                 {
                     Stage.Starting => StringTable.GetText411(),
                     Stage.Downloading => StringTable.GetText412(),
@@ -786,13 +786,13 @@ public class CsharpWebBridge
                     Stage.Failed => StringTable.GetText415(),
                     _ => StringTable.GetText416()
                 },
-                progress = item.Opacity,
+                progress = item.Progress,
                 detail = item.Caption,
-                query = item.Query ?? StringTable.GetText30()
+                query = item.OutputPath ?? StringTable.GetText30()
             }).ToArray();
             // Batch progress is the plain mean of item progress. For items at 100, 50 and 0 it is
             // 50.0; with no items it is 0.
-            var total = _items.Count > 0 ? _items.Average(item => item.Opacity) : 0;
+            var total = _items.Count > 0 ? _items.Average(item => item.Progress) : 0;
             var state = new Dictionary<string, object>
             {
                 [StringTable.GetText177()] = new { batchId = _batchId, batchStatus = _batchStatus, batchProgressText = _batchProgressText, batchProgress = Math.Round(total, 1), items, paused = _paused, searchResults = false, searchOffset = 0, playlist = (string?)null, warnings = Array.Empty<string>() }

@@ -13,17 +13,17 @@ public class MainViewModelTests
     }
 
     [Fact]
-    public void SmallOpacityChangesAreStoredButNotAnnounced()
+    public void SmallProgressChangesAreStoredButNotAnnounced()
     {
-        var item = new MainViewModel { Opacity = 50 };
+        var item = new MainViewModel { Progress = 50 };
         var names = Announced(item);
 
-        item.Opacity = 50.01;
-        Assert.Equal(50.01, item.Opacity);
+        item.Progress = 50.01;
+        Assert.Equal(50.01, item.Progress);
         Assert.Empty(names);
 
-        item.Opacity = 50.05;
-        Assert.Equal(50.05, item.Opacity);
+        item.Progress = 50.05;
+        Assert.Equal(50.05, item.Progress);
         Assert.Single(names);
     }
 
@@ -35,8 +35,8 @@ public class MainViewModelTests
 
         item.Caption = "a";
         item.Caption = "a";
-        item.SelectedItem = Stage.Downloading;
-        item.SelectedItem = Stage.Downloading;
+        item.Stage = Stage.Downloading;
+        item.Stage = Stage.Downloading;
 
         Assert.Equal(2, names.Count);
         Assert.NotEqual(names[0], names[1]);
@@ -51,7 +51,7 @@ public class MainViewModelTests
         item.CancelPending();
 
         Assert.True(signal.IsCancellationRequested);
-        Assert.Equal(Stage.Waiting, item.SelectedItem);
+        Assert.Equal(Stage.Waiting, item.Stage);
     }
 }
 

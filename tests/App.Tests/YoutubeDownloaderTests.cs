@@ -34,13 +34,13 @@ public class YoutubeDownloaderTests : IDisposable
     /// <summary>An item as CsharpWebBridge.StartDownload queues it.</summary>
     static MainViewModel Item(string key, string mediaType) => new()
     {
-        Priority = 1,
-        Title = key,
-        Author = "Song",
-        Description = Link,
-        Category = string.Empty,
-        Theme = mediaType,
-        SelectedItem = Stage.Waiting,
+        Number = 1,
+        Id = key,
+        Title = "Song",
+        Url = Link,
+        Thumbnail = string.Empty,
+        Format = mediaType,
+        Stage = Stage.Waiting,
         Caption = StringTable.GetText151(),
     };
 
@@ -48,15 +48,15 @@ public class YoutubeDownloaderTests : IDisposable
     public async Task SkippedOrCancelledItemEndsSkippedWithNoFileWork()
     {
         var skipped = Item("a", Audio);
-        skipped.SelectedItem = Stage.Skipped;
+        skipped.Stage = Stage.Skipped;
         var cancelled = Item("b", Audio);
         cancelled.CancelPending();
 
         await new YoutubeDownloader().ProcessItemAsync(skipped, _dir, Options(Audio));
         await new YoutubeDownloader().ProcessItemAsync(cancelled, _dir, Options(Audio));
 
-        Assert.Equal(Stage.Skipped, skipped.SelectedItem);
-        Assert.Equal(Stage.Skipped, cancelled.SelectedItem);
+        Assert.Equal(Stage.Skipped, skipped.Stage);
+        Assert.Equal(Stage.Skipped, cancelled.Stage);
         Assert.False(Directory.Exists(_dir));
     }
 
@@ -74,13 +74,13 @@ public class YoutubeDownloaderTests : IDisposable
         {
             var first = Item(key, Video);
             await new YoutubeDownloader().ProcessItemAsync(first, _dir, Options(Video));
-            Assert.Equal(Stage.Completed, first.SelectedItem);
-            Assert.Equal(output, first.Query);
+            Assert.Equal(Stage.Completed, first.Stage);
+            Assert.Equal(output, first.OutputPath);
 
             var again = Item(key, Video);
             await new YoutubeDownloader().ProcessItemAsync(again, _dir, Options(Video, skipExisting: true));
-            Assert.Equal(Stage.Skipped, again.SelectedItem);
-            Assert.Equal(100, again.Opacity);
+            Assert.Equal(Stage.Skipped, again.Stage);
+            Assert.Equal(100, again.Progress);
         }
         finally
         {
@@ -100,7 +100,7 @@ public class YoutubeDownloaderTests : IDisposable
         item.CancelPending();
         await run;
 
-        Assert.Equal(Stage.Skipped, item.SelectedItem);
+        Assert.Equal(Stage.Skipped, item.Stage);
     }
 
     [Fact]
@@ -109,14 +109,14 @@ public class YoutubeDownloaderTests : IDisposable
         // A site link (it holds the site marker) whose item has no title yet, so the direct
         // metadata lookup runs first, with the batch already cancelled.
         var item = Item("e", Audio);
-        item.Author = string.Empty;
-        item.Description = "https://www.youtube.com/watch?v=dQw4w9WgXcQ&m=" + StringTable.GetText380();
+        item.Title = string.Empty;
+        item.Url = "https://www.youtube.com/watch?v=dQw4w9WgXcQ&m=" + StringTable.GetText380();
         using var batch = new CancellationTokenSource();
         batch.Cancel();
 
         await new YoutubeDownloader().ProcessItemAsync(item, _dir, Options(Audio), batch.Token);
 
-        Assert.Equal(Stage.Failed, item.SelectedItem);
+        Assert.Equal(Stage.Failed, item.Stage);
         Assert.Equal(StringTable.GetText557(), item.Caption);
     }
 
@@ -128,7 +128,7 @@ public class YoutubeDownloaderTests : IDisposable
 
         await new YoutubeDownloader().ProcessItemAsync(item, _dir, Options(Video));
 
-        Assert.Equal(Stage.Failed, item.SelectedItem);
+        Assert.Equal(Stage.Failed, item.Stage);
         Assert.Equal(StringTable.GetText558() + StringTable.GetText379(), item.Caption);
     }
 }
