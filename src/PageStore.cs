@@ -135,17 +135,16 @@ WHERE Url = @url"
                     
             while (reader.Read())
             {
-                // Columns map by position: Url to Title, Name to Artist, FilePath to Album,
-                // ThumbnailPath to Genre, Format to Comment. SaveAll reads them back with the same
-                // mapping.
+                // Columns map by position to the fields of the same name; SaveAll writes them back
+                // the same way.
                 records.Add(new TrackMetadata
                 {
-                    Title = reader.GetString(0),
-                    Artist = reader.GetString(1),
-                    Album = reader.GetString(2),
-                    Genre = reader.GetString(3),
-                    Comment = reader.GetString(4),
-                    ReleaseDate = DateTime.Parse(reader.GetString(5))
+                    Url = reader.GetString(0),
+                    Name = reader.GetString(1),
+                    FilePath = reader.GetString(2),
+                    ThumbnailPath = reader.GetString(3),
+                    Format = reader.GetString(4),
+                    DownloadedAt = DateTime.Parse(reader.GetString(5))
                 });
             }
                                                 return records;
@@ -185,7 +184,7 @@ WHERE Url = @url"
             foreach (var record in records)
             {
                 // Records without a file path are skipped and not counted.
-                if (string.IsNullOrWhiteSpace(record.Album))
+                if (string.IsNullOrWhiteSpace(record.FilePath))
                 {
                     continue;
                 }
@@ -193,26 +192,26 @@ WHERE Url = @url"
                 // Without a url, the key is the first 16 hex characters of SHA-256 over
                 // "path_format", so the same path and format always give the same key and replace
                 // the earlier row.
-                var id = !string.IsNullOrWhiteSpace(record.Title)
-                    ? record.Title
+                var id = !string.IsNullOrWhiteSpace(record.Url)
+                    ? record.Url
                     : System.Convert.ToHexString(
                         System.Security.Cryptography.SHA256.HashData(
                             System.Text.Encoding.UTF8.GetBytes(
-                                record.Album + "_" + record.Comment)))[..16];
+                                record.FilePath + "_" + record.Format)))[..16];
                                                                                               using var cmd = new SqliteCommand(@"
 INSERT OR REPLACE INTO MediaDownloadHistory (Url, Name, FilePath, ThumbnailPath, Format, DownloadedAt)
 VALUES (@url, @name, @filePath, @thumbnailPath, @format, @downloadedAt)
                 ",
                     connection, transaction);
                 cmd.Parameters.AddWithValue("@url", id);
-                cmd.Parameters.AddWithValue("@name", record.Artist ?? string.Empty);
-                cmd.Parameters.AddWithValue("@filePath", record.Album);
-                cmd.Parameters.AddWithValue("@thumbnailPath", record.Genre ?? string.Empty);
-                cmd.Parameters.AddWithValue("@format", record.Comment ?? string.Empty);
+                cmd.Parameters.AddWithValue("@name", record.Name ?? string.Empty);
+                cmd.Parameters.AddWithValue("@filePath", record.FilePath);
+                cmd.Parameters.AddWithValue("@thumbnailPath", record.ThumbnailPath ?? string.Empty);
+                cmd.Parameters.AddWithValue("@format", record.Format ?? string.Empty);
                 // An unset date is replaced with the current time so the NOT NULL column and the
                 // ordering stay valid.
-                cmd.Parameters.AddWithValue("@downloadedAt", record.ReleaseDate != default
-                    ? record.ReleaseDate.ToUniversalTime().ToString("o")
+                cmd.Parameters.AddWithValue("@downloadedAt", record.DownloadedAt != default
+                    ? record.DownloadedAt.ToUniversalTime().ToString("o")
                     : DateTime.UtcNow.ToString("o"));
                 migrated += cmd.ExecuteNonQuery();
             }

@@ -1,22 +1,22 @@
 namespace App.Stages;
 
 /// <summary>
-/// Holds a track's descriptive tags; text fields start empty rather than null.
+/// One row of the download history; text fields start empty rather than null.
 /// </summary>
 public class TrackMetadata
 {
-    public string Title { get; set; } = string.Empty;
+    public string Url { get; set; } = string.Empty;
 
-    public string Artist { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
 
-    public string Album { get; set; } = string.Empty;
+    public string FilePath { get; set; } = string.Empty;
 
-    public string Genre { get; set; } = string.Empty;
+    public string ThumbnailPath { get; set; } = string.Empty;
 
-    public string Comment { get; set; } = string.Empty;
+    public string Format { get; set; } = string.Empty;
 
     /// <summary>
     /// Defaults to DateTime.MinValue when never set.
     /// </summary>
-    public DateTime ReleaseDate { get; set; }
+    public DateTime DownloadedAt { get; set; }
 }

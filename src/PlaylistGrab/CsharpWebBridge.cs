@@ -209,7 +209,7 @@ public class CsharpWebBridge
 
     private static string AccountRequiredResponse() => JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText113() });
 
-    private static object[] ToTrackPayloads(List<TrackMetadata> tracks) => tracks.Select(track => (object)new { title = track.Title, artist = track.Artist, album = track.Album, genre = track.Genre, comment = track.Comment, releaseDate = track.ReleaseDate.ToString(StringTable.GetText409()) }).ToArray();
+    private static object[] ToTrackPayloads(List<TrackMetadata> tracks) => tracks.Select(track => new { title = track.Url, artist = track.Name, album = track.FilePath, genre = track.ThumbnailPath, comment = track.Format, releaseDate = track.DownloadedAt.ToString(StringTable.GetText409()) }).ToArray();
 
     private string GetYtDlpStatus(bool checkLatest)
     {
@@ -268,7 +268,7 @@ public class CsharpWebBridge
             if (dialog.ShowDialog().GetValueOrDefault()) path = dialog.FileName;
         });
         if (string.IsNullOrEmpty(path)) return JsonSerializer.Serialize(new { ok = true });
-        var rows = PageStore.Instance.GetAll().Select(track => new JsonObject { [StringTable.GetText114()] = track.Title, [StringTable.GetText115()] = track.Artist, [StringTable.GetText116()] = track.Album, [StringTable.GetText117()] = track.Genre, [StringTable.GetText55()] = track.Comment, [StringTable.GetText118()] = track.ReleaseDate.ToUniversalTime().ToString(StringTable.GetText209()) }).ToArray();
+        var rows = PageStore.Instance.GetAll().Select(track => new JsonObject { [StringTable.GetText114()] = track.Url, [StringTable.GetText115()] = track.Name, [StringTable.GetText116()] = track.FilePath, [StringTable.GetText117()] = track.ThumbnailPath, [StringTable.GetText55()] = track.Format, [StringTable.GetText118()] = track.DownloadedAt.ToUniversalTime().ToString(StringTable.GetText209()) }).ToArray();
         File.WriteAllText(path, JsonSerializer.Serialize(rows, new JsonSerializerOptions { WriteIndented = true }));
         return JsonSerializer.Serialize(new { ok = true, path });
     }
@@ -297,17 +297,17 @@ public class CsharpWebBridge
                 {
                     var track = new TrackMetadata
                     {
-                        Title = ReadString(element, StringTable.GetText114()),
-                        Artist = ReadString(element, StringTable.GetText115()),
-                        Album = ReadString(element, StringTable.GetText116()),
-                        Genre = ReadString(element, StringTable.GetText117()),
-                        Comment = ReadString(element, StringTable.GetText55())
+                        Url = ReadString(element, StringTable.GetText114()),
+                        Name = ReadString(element, StringTable.GetText115()),
+                        FilePath = ReadString(element, StringTable.GetText116()),
+                        ThumbnailPath = ReadString(element, StringTable.GetText117()),
+                        Format = ReadString(element, StringTable.GetText55())
                     };
-                    // Dates that are missing or fail to parse leave ReleaseDate at its default
+                    // Dates that are missing or fail to parse leave DownloadedAt at its default
                     // value.
-                    if (element.ValueKind == JsonValueKind.Object && element.TryGetProperty(StringTable.GetText118(), out var dateValue) && DateTime.TryParse(dateValue.GetString(), out var releaseDate)) track.ReleaseDate = releaseDate.ToUniversalTime();
-                    // Imported rows without an album are dropped.
-                    if (!string.IsNullOrWhiteSpace(track.Album)) tracks.Add(track);
+                    if (element.ValueKind == JsonValueKind.Object && element.TryGetProperty(StringTable.GetText118(), out var dateValue) && DateTime.TryParse(dateValue.GetString(), out var downloadedAt)) track.DownloadedAt = downloadedAt.ToUniversalTime();
+                    // Imported rows without a file path are dropped.
+                    if (!string.IsNullOrWhiteSpace(track.FilePath)) tracks.Add(track);
                 }
             }
             var imported = PageStore.Instance.SaveAll(tracks);

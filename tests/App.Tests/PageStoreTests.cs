@@ -49,7 +49,7 @@ public class PageStoreTests : IDisposable
 
         var recent = Store.GetRecent(2);
 
-        Assert.Equal(new[] { urls[2], urls[1] }, recent.Select(r => r.Title));
+        Assert.Equal(new[] { urls[2], urls[1] }, recent.Select(r => r.Url));
     }
 
     [Fact]
@@ -76,9 +76,9 @@ public class PageStoreTests : IDisposable
         var unkeyed = NewFile();
         var rows = new[]
         {
-            new TrackMetadata { Title = NewKey(), Album = " " },
-            new TrackMetadata { Title = url, Album = file, Comment = "fmt" },
-            new TrackMetadata { Album = unkeyed, Comment = "fmt" },
+            new TrackMetadata { Url = NewKey(), FilePath = " " },
+            new TrackMetadata { Url = url, FilePath = file, Format = "fmt" },
+            new TrackMetadata { FilePath = unkeyed, Format = "fmt" },
         };
 
         Assert.Equal(2, Store.SaveAll(rows));
@@ -86,6 +86,6 @@ public class PageStoreTests : IDisposable
         var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(unkeyed + "_fmt")))[..16];
         Assert.True(Store.FileExists(url, "fmt"));
         Assert.True(Store.FileExists(key, "fmt"));
-        Assert.DoesNotContain(Store.GetAll(), r => r.Title == rows[0].Title);
+        Assert.DoesNotContain(Store.GetAll(), r => r.Url == rows[0].Url);
     }
 }
