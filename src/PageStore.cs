@@ -38,10 +38,9 @@ namespace App.Stages
 
         private void InitializeDatabase()
         {
-                                                                                       // CREATE TABLE IF NOT EXISTS leaves an existing
-                                                                                       // table and its rows untouched, so this can run on
-                                                                                       // every start.
-                                                                                       using var connection = new SqliteConnection(_connectionString);
+            // CREATE TABLE IF NOT EXISTS leaves an existing table and its rows untouched, so this
+            // can run on every start.
+            using var connection = new SqliteConnection(_connectionString);
             connection.Open();
             using var cmd = new SqliteCommand(@"
 CREATE TABLE IF NOT EXISTS MediaDownloadHistory (
@@ -130,7 +129,7 @@ WHERE Url = @url"
                     LIMIT @count
                 ",
                 connection);
-                                                                                          cmd.Parameters.AddWithValue("@count", count);
+            cmd.Parameters.AddWithValue("@count", count);
             using var reader = cmd.ExecuteReader();
                     
             while (reader.Read())
@@ -147,7 +146,7 @@ WHERE Url = @url"
                     DownloadedAt = DateTime.Parse(reader.GetString(5))
                 });
             }
-                                                return records;
+            return records;
         }
        
 
@@ -159,7 +158,7 @@ WHERE Url = @url"
             return GetRecent(100000);
         }
 
-        public void UpdateNote(string filePath, string format)
+        public void DeleteEntry(string filePath, string format)
         {
             using var connection = new SqliteConnection(_connectionString);
             connection.Open();
@@ -194,11 +193,11 @@ WHERE Url = @url"
                 // the earlier row.
                 var id = !string.IsNullOrWhiteSpace(record.Url)
                     ? record.Url
-                    : System.Convert.ToHexString(
-                        System.Security.Cryptography.SHA256.HashData(
-                            System.Text.Encoding.UTF8.GetBytes(
+                    : Convert.ToHexString(
+                        SHA256.HashData(
+                            Encoding.UTF8.GetBytes(
                                 record.FilePath + "_" + record.Format)))[..16];
-                                                                                              using var cmd = new SqliteCommand(@"
+                using var cmd = new SqliteCommand(@"
 INSERT OR REPLACE INTO MediaDownloadHistory (Url, Name, FilePath, ThumbnailPath, Format, DownloadedAt)
 VALUES (@url, @name, @filePath, @thumbnailPath, @format, @downloadedAt)
                 ",

@@ -99,7 +99,7 @@ public class CsharpWebBridge
                 _ when method == StringTable.GetText77() => GetHistory(),
                 _ when method == StringTable.GetText78() => StartDownload(args.Length > 0 ? args[0] : default),
                 _ when method == StringTable.GetText79() => GetLicenseStatus(),
-                _ when method == StringTable.GetText80() => UpdateHistoryNotes(args.Length > 0 ? args[0] : default),
+                _ when method == StringTable.GetText80() => DeleteHistoryEntries(args.Length > 0 ? args[0] : default),
                 _ when method == StringTable.GetText81() => ExportHistory(),
                 _ when method == StringTable.GetText82() => TogglePause(),
                 _ when method == StringTable.GetText83() => BringToFront(),
@@ -236,18 +236,18 @@ public class CsharpWebBridge
         return JsonSerializer.Serialize(new { ok = true, items = ToTrackPayloads(PageStore.Instance.GetRecent(50)) });
     }
 
-    private string UpdateHistoryNotes(JsonElement notes)
+    private string DeleteHistoryEntries(JsonElement rows)
     {
         if (!LicenseManager.GetInstance().GetLicenseStatus().IsPremium) return AccountRequiredResponse();
-        if (notes.ValueKind == JsonValueKind.Array)
+        if (rows.ValueKind == JsonValueKind.Array)
         {
-            foreach (var row in notes.EnumerateArray())
+            foreach (var row in rows.EnumerateArray())
             {
                 if (row.ValueKind != JsonValueKind.Array) continue;
                 var values = row.EnumerateArray().ToArray();
-                var key = values.Length > 0 ? values[0].GetString() ?? StringTable.GetText30() : StringTable.GetText30();
-                var note = values.Length > 1 ? values[1].GetString() ?? StringTable.GetText30() : StringTable.GetText30();
-                if (!string.IsNullOrEmpty(key)) PageStore.Instance.UpdateNote(key, note);
+                var filePath = values.Length > 0 ? values[0].GetString() ?? StringTable.GetText30() : StringTable.GetText30();
+                var format = values.Length > 1 ? values[1].GetString() ?? StringTable.GetText30() : StringTable.GetText30();
+                if (!string.IsNullOrEmpty(filePath)) PageStore.Instance.DeleteEntry(filePath, format);
             }
         }
         return JsonSerializer.Serialize(new { ok = true, items = ToTrackPayloads(PageStore.Instance.GetRecent(50)) });

@@ -53,7 +53,7 @@ public class PageStoreTests : IDisposable
     }
 
     [Fact]
-    public void UpdateNoteRemovesTheRowsOfThatFileAndFormat()
+    public void DeleteEntryRemovesTheRowsOfThatFileAndFormat()
     {
         var file = NewFile();
         var (a, b, c) = (NewKey(), NewKey(), NewKey());
@@ -61,7 +61,7 @@ public class PageStoreTests : IDisposable
         Store.SaveEntry(b, "name", file, "thumb", "fmt");
         Store.SaveEntry(c, "name", file, "thumb", "other");
 
-        Store.UpdateNote(file, "fmt");
+        Store.DeleteEntry(file, "fmt");
 
         Assert.False(Store.FileExists(a));
         Assert.False(Store.FileExists(b));
