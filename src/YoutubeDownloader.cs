@@ -27,7 +27,7 @@ public class YoutubeDownloader
     private readonly ProcessSuspender _processes = new ProcessSuspender();
 
     /// <summary>While this returns true, work waits before starting the next step.</summary>
-    public Func<bool>? ContinueCondition { get; set; }
+    public Func<bool>? PauseCondition { get; set; }
 
     /// <summary>
     /// Forwards the pause to every tracked external process, so running conversions and yt-dlp runs
@@ -38,27 +38,27 @@ public class YoutubeDownloader
         _processes.SetSuspended(paused);
     }
 
-    private async Task WaitWhileConditionAsync(CancellationToken ct)
+    private async Task WaitWhilePausedAsync(CancellationToken ct)
     {
         // Polls every 200 ms; with no condition set it returns at once, and cancellation ends the
         // wait by throwing from the delay.
-        while ((ContinueCondition?.Invoke() ?? false) && !ct.IsCancellationRequested)
+        while ((PauseCondition?.Invoke() ?? false) && !ct.IsCancellationRequested)
         {
             await Task.Delay(200, ct);
         }
     }
 
-    public YoutubeDownloader(int maxConcurrent = 3, int downloaderProcesses = 0)
+    public YoutubeDownloader(int maxConcurrent = 3, int maxConversions = 0)
     {
         // At least one slot, so zero or a negative value still lets downloads run one at a time.
         _slots = new SemaphoreSlim(Math.Max(1, maxConcurrent));
-        if (downloaderProcesses <= 0)
+        if (maxConversions <= 0)
         {
             // Defaults to the processor count clamped to 2–4, e.g. 8 cores give 4 and 1 core gives
             // 2.
-            downloaderProcesses = Math.Max(2, Math.Min(4, Environment.ProcessorCount));
+            maxConversions = Math.Max(2, Math.Min(4, Environment.ProcessorCount));
         }
-        _processPool = new SemaphoreSlim(downloaderProcesses);
+        _processPool = new SemaphoreSlim(maxConversions);
     }
 
     public static bool HasToolPath => YtDlpUpdater.FindExistingBinary() != null;
@@ -268,14 +268,14 @@ public class YoutubeDownloader
                 {
                     title = TextTranslator.Translate(title);
                 }
-                var url = ResolveThumbnailUrl(entry, id, target);
+                var url = ResolveVideoUrl(entry, id, target);
                 results.Add(new MainViewModel
                 {
                     Number = index++,
                     Id = id,
                     Title = title,
                     Url = url,
-                    Thumbnail = ResolveChannelUrl(entry, id, url),
+                    Thumbnail = ResolveThumbnailUrl(entry, id, url),
                     Channel = GetString(entry, StringTable.GetText527()) ?? GetString(entry, StringTable.GetText528()) ?? StringTable.GetText30(),
                     Duration = FormatDuration(GetDouble(entry, StringTable.GetText529())),
                     Format = options.Format,
@@ -299,14 +299,14 @@ public class YoutubeDownloader
             {
                 singleTitle = TextTranslator.Translate(singleTitle);
             }
-            var singleUrl = ResolveThumbnailUrl(root, singleId, target);
+            var singleUrl = ResolveVideoUrl(root, singleId, target);
             results.Add(new MainViewModel
             {
                 Number = 1,
                 Id = singleId,
                 Title = singleTitle,
                 Url = singleUrl,
-                Thumbnail = ResolveChannelUrl(root, singleId, singleUrl),
+                Thumbnail = ResolveThumbnailUrl(root, singleId, singleUrl),
                 Channel = GetString(root, StringTable.GetText527()) ?? GetString(root, StringTable.GetText528()) ?? StringTable.GetText30(),
                 Duration = FormatDuration(GetDouble(root, StringTable.GetText529())),
                 Format = options.Format,
@@ -446,7 +446,7 @@ public class YoutubeDownloader
 
                 // The wait can be long, so the skip and abort state is checked again afterwards;
                 // throwing here reuses the cancellation handling below to mark the item skipped.
-                await WaitWhileConditionAsync(token);
+                await WaitWhilePausedAsync(token);
                 if (item.Stage == Stage.Skipped || item.AbortSignal.IsCancellationRequested)
                 {
                     throw new OperationCanceledException(item.AbortSignal);
@@ -601,7 +601,7 @@ public class YoutubeDownloader
                 {
                     // Pausing is honoured again between download and conversion, since conversion
                     // is a separate long step.
-                    await WaitWhileConditionAsync(token);
+                    await WaitWhilePausedAsync(token);
                     item.Stage = Stage.Converting;
                     item.Subtitle = StringTable.GetText552();
                     var conversionProgress = CreateFFmpegProgress(item, 90, 99, duration,
@@ -1067,7 +1067,7 @@ public class YoutubeDownloader
         {
             try
             {
-                var bytes = await SearchHttpClient.GetByteArrayAsync(StringTable.GetText155() + videoId + StringTable.GetText184() + variant, ct);
+                var bytes = await ThumbnailHttpClient.GetByteArrayAsync(StringTable.GetText155() + videoId + StringTable.GetText184() + variant, ct);
                 // Images under 5000 bytes are treated as placeholders and the next variant is
                 // tried.
                 if (bytes.Length < 5000)
@@ -1236,9 +1236,9 @@ public class YoutubeDownloader
     /// <summary>
     /// Shared HTTP client for downloading thumbnails.
     /// </summary>
-    private static readonly HttpClient SearchHttpClient = new();
+    private static readonly HttpClient ThumbnailHttpClient = new();
 
-    internal static string ResolveThumbnailUrl(JsonElement entry, string id, string query)
+    internal static string ResolveVideoUrl(JsonElement entry, string id, string query)
     {
         // The first field is preferred over the second, and a value is used only if it starts with
         // the expected prefix; otherwise a link is built from the id for site queries, or the
@@ -1255,7 +1255,7 @@ public class YoutubeDownloader
         return query;
     }
 
-    internal static string ResolveChannelUrl(JsonElement entry, string id, string url)
+    internal static string ResolveThumbnailUrl(JsonElement entry, string id, string url)
     {
         // Uses the thumbnail field when it has the expected prefix; otherwise builds one from the
         // id for site links, or returns the fixed empty value.

@@ -613,33 +613,33 @@ public class CsharpWebBridge
             _cts = new CancellationTokenSource();
             _paused = false;
 
-            var separateDirectory = premium && ParseBoolSimple(request, StringTable.GetText162());
-            var subdirectoryTemplate = premium ? ReadStringSimple(request, StringTable.GetText164(), StringTable.GetText163()) : StringTable.GetText163();
-            var maxDurationMinutes = ReadIntSimple(request, StringTable.GetText165(), 0);
+            var skipExisting = premium && ParseBoolSimple(request, StringTable.GetText162());
+            var preferredCodec = premium ? ReadStringSimple(request, StringTable.GetText164(), StringTable.GetText163()) : StringTable.GetText163();
+            var requestedSpeedLimit = ReadIntSimple(request, StringTable.GetText165(), 0);
             // Premium takes the requested value clamped to 0..51200. Free plans get 1024 only when
             // exactly 1024 was requested, and 2048 otherwise, including when nothing was sent.
-            var maxDuration = premium ? Math.Clamp(maxDurationMinutes, 0, 51200) : maxDurationMinutes == 1024 ? 1024 : 2048;
-            var customPathLocked = premium && ParseBoolSimple(request, StringTable.GetText166());
-            var usePoToken = premium && ParseBoolSimple(request, StringTable.GetText167());
+            var speedLimit = premium ? Math.Clamp(requestedSpeedLimit, 0, 51200) : requestedSpeedLimit == 1024 ? 1024 : 2048;
+            var keepOriginalAudio = premium && ParseBoolSimple(request, StringTable.GetText166());
+            var removeSponsorSegments = premium && ParseBoolSimple(request, StringTable.GetText167());
             var concurrent = 3;
-            var fragmentsPerDownload = 0;
+            var maxConversions = 0;
             if (premium && ParseBoolSimple(request, StringTable.GetText168()))
             {
-                // Parallelism above the default of 3 and fragmenting each need premium plus their
-                // own opt-in flag; both clamp to 1..8.
+                // Parallel downloads above the default of 3 and a set number of conversions each
+                // need premium plus their own opt-in flag; both clamp to 1..8.
                 concurrent = Math.Clamp(ReadIntSimple(request, StringTable.GetText169(), 3), 1, 8);
             }
             if (premium && ParseBoolSimple(request, StringTable.GetText170()))
             {
-                fragmentsPerDownload = Math.Clamp(ReadIntSimple(request, StringTable.GetText171(), 2), 1, 8);
+                maxConversions = Math.Clamp(ReadIntSimple(request, StringTable.GetText171(), 2), 1, 8);
             }
 
             // The token source is captured in a local because StopDownload and the next batch both
             // reach _cts through the field.
             var cts = _cts;
-            var downloader = new YoutubeDownloader(concurrent, fragmentsPerDownload)
+            var downloader = new YoutubeDownloader(concurrent, maxConversions)
             {
-                ContinueCondition = IsPausedCheck,
+                PauseCondition = IsPausedCheck,
             };
             _queue = downloader;
 
@@ -651,11 +651,11 @@ public class CsharpWebBridge
                 EmbedMetadata = embedThumbnail,
                 NormalizeTitles = true,
                 UseNamingTemplate = _items.Count > 1,
-                SkipExisting = separateDirectory,
-                PreferredCodec = subdirectoryTemplate,
-                SpeedLimit = maxDuration,
-                KeepOriginalAudio = customPathLocked,
-                RemoveSponsorSegments = usePoToken,
+                SkipExisting = skipExisting,
+                PreferredCodec = preferredCodec,
+                SpeedLimit = speedLimit,
+                KeepOriginalAudio = keepOriginalAudio,
+                RemoveSponsorSegments = removeSponsorSegments,
             };
 
             // Fire and forget: the reply goes back to the page immediately, and the page follows
@@ -695,7 +695,7 @@ public class CsharpWebBridge
                     lock (_stateLock)
                     {
                         // The downloader is unpaused before it is dropped so nothing stays blocked
-                        // on ContinueCondition after the batch ends.
+                        // on PauseCondition after the batch ends.
                         downloader.SetPaused(false);
                         if (ReferenceEquals(_queue, downloader))
                         {

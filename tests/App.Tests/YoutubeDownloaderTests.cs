@@ -93,7 +93,7 @@ public class YoutubeDownloaderTests : IDisposable
     {
         var item = Item("c", Audio);
         var waiting = new TaskCompletionSource();
-        var downloader = new YoutubeDownloader { ContinueCondition = () => { waiting.TrySetResult(); return true; } };
+        var downloader = new YoutubeDownloader { PauseCondition = () => { waiting.TrySetResult(); return true; } };
 
         var run = downloader.ProcessItemAsync(item, _dir, Options(Audio));
         await waiting.Task;
