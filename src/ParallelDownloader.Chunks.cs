@@ -21,10 +21,10 @@ public partial class ParallelDownloader
             {
                 if (info.ChunkCount == 1)
                 {
-                    await FetchRangeAsync(info.FilePath, tmpPath, referer, ct, 0);
+                    await FetchRangeAsync(info.Url, tmpPath, referer, ct, 0);
                     return;
                 }
-                using var req = new HttpRequestMessage(HttpMethod.Get, info.FilePath);
+                using var req = new HttpRequestMessage(HttpMethod.Get, info.Url);
                 ApplyHeaders(req, referer);
                 req.Headers.Range = new RangeHeaderValue(info.ChunkStarts[chunkIndex], info.ChunkEnds[chunkIndex]);
                 using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);

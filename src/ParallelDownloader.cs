@@ -163,7 +163,7 @@ public partial class ParallelDownloader : IDisposable
             parts = Math.Clamp(MaxConnections, 1, 32);
         }
 
-        var includedRanges = new long[parts];
+        var starts = new long[parts];
         var ends = new long[parts];
         if (contentLen > 0 && parts > 1)
         {
@@ -172,18 +172,18 @@ public partial class ParallelDownloader : IDisposable
             var chunkLen = contentLen / parts;
             for (var i = 0; i < parts; i++)
             {
-                includedRanges[i] = i * chunkLen;
+                starts[i] = i * chunkLen;
                 ends[i] = i == parts - 1 ? contentLen - 1 : ((i + 1) * chunkLen) - 1;
             }
         }
 
-        return new DownloadPlan(url, contentLen, acceptRanges, parts, includedRanges, ends);
+        return new DownloadPlan(url, contentLen, acceptRanges, parts, starts, ends);
     }
 
     /// <summary>Publishes progress at most every 250 ms.</summary>
-    private void ThrottleProgress(long total, int delta, int chunkI, int parts)
+    private void ThrottleProgress(long total, int delta, int chunkIndex, int parts)
     {
-        var sinceReport = Interlocked.Add(ref _progressCounter, delta);
+        var received = Interlocked.Add(ref _progressCounter, delta);
         var now = Environment.TickCount64;
         // This unlocked check skips the lock on most calls. It is repeated inside the lock so only
         // one caller per 250 ms window reports.
@@ -194,10 +194,10 @@ public partial class ParallelDownloader : IDisposable
             var elapsed = (now - _lastProgressMs) / 1000.0;
             // The rate is bytes added since the last report divided by the seconds elapsed. For
             // example, 500,000 bytes over 0.25 s is 2,000,000 B/s.
-            var bps = elapsed > 0 ? (sinceReport - _lastProgressBytes) / elapsed : 0;
+            var bps = elapsed > 0 ? (received - _lastProgressBytes) / elapsed : 0;
             _lastProgressMs = now;
-            _lastProgressBytes = sinceReport;
-            ProgressListener?.Invoke(new ProgressInfo(total, sinceReport, chunkI, parts, bps));
+            _lastProgressBytes = received;
+            ProgressListener?.Invoke(new ProgressInfo(total, received, chunkIndex, parts, bps));
         }
     }
 
@@ -242,7 +242,7 @@ public partial class ParallelDownloader : IDisposable
             // from the start.
             var rangeStart = resp.StatusCode == HttpStatusCode.PartialContent ? offset : 0;
 
-            if (resp.StatusCode == HttpStatusCode.PartialContent && !ignoredRange)
+            if (resp.StatusCode == HttpStatusCode.PartialContent)
             {
                 var cl2 = resp.Content.Headers.ContentLength;
                 if (cl2.HasValue)
@@ -261,7 +261,7 @@ public partial class ParallelDownloader : IDisposable
     }
 
     private async Task DownloadStreamAsync(HttpResponseMessage resp, FileStream fs, CancellationToken ct, long startOffset,
-                                           int chunkI = 0, int parts = 1)
+                                           int chunkIndex = 0, int parts = 1)
     {
         await using var src = await resp.Content.ReadAsStreamAsync(ct);
         var buf = new byte[BufferSize];
@@ -275,7 +275,7 @@ public partial class ParallelDownloader : IDisposable
             // Flushing every buffer keeps data on disk in step with the progress saved for
             // resuming.
             fs.Flush();
-            ThrottleProgress(total, n, chunkI, parts);
+            ThrottleProgress(total, n, chunkIndex, parts);
         }
     }
 
@@ -324,7 +324,7 @@ public partial class ParallelDownloader : IDisposable
         await fs.WriteAsync(buf.AsMemory(offset, count), ct);
     }
 
-    private static void MarkChunkDone(string resumePath, DownloadPlan info, int chunkI)
+    private static void MarkChunkDone(string resumePath, DownloadPlan info, int chunkIndex)
     {
         lock (_stateLock)
         {
@@ -336,17 +336,17 @@ public partial class ParallelDownloader : IDisposable
             }
             // A missing, unreadable or mismatched file is replaced with fresh state. This discards
             // earlier marks made for a different URL, length or chunk count.
-            if (state == null || state.FileName != info.FilePath || state.Length != info.FileLength || state.Count != info.ChunkCount)
+            if (state == null || state.FileName != info.Url || state.Length != info.FileLength || state.Count != info.ChunkCount)
             {
                 state = new ChunkProgressState
                 {
-                    FileName = info.FilePath,
+                    FileName = info.Url,
                     Length = info.FileLength,
                     Count = info.ChunkCount,
                     Done = new bool[info.ChunkCount],
                 };
             }
-            state.Done[chunkI] = true;
+            state.Done[chunkIndex] = true;
             // The whole file is rewritten under the lock, so concurrent chunk completions never
             // interleave their writes.
             File.WriteAllText(resumePath, JsonSerializer.Serialize(state));
@@ -362,7 +362,7 @@ public partial class ParallelDownloader : IDisposable
 
     public record DownloadResult(string FilePath, long FileLength, bool Resumed, bool Ranged);
 
-    private readonly record struct DownloadPlan(string FilePath, long FileLength, bool AcceptsRanges, int ChunkCount,
+    private readonly record struct DownloadPlan(string Url, long FileLength, bool AcceptsRanges, int ChunkCount,
                                                 long[] ChunkStarts, long[] ChunkEnds);
 
     private class ChunkProgressState
