@@ -286,10 +286,10 @@ public static class MediaTools
     }
 
     /// <summary>
-    /// Merges two audio inputs into one output file.
+    /// Merges a video input and an audio input into one output file.
     /// </summary>
-    public static async Task MergeAudioAsync(
-        string firstInputPath, string secondInputPath, string outputPath,
+    public static async Task MergeVideoAndAudioAsync(
+        string videoPath, string audioPath, string outputPath,
         IProgress<TimeSpan>? progress = null,
         CancellationToken ct = default,
         Action<int>? processStarted = null,
@@ -299,8 +299,8 @@ public static class MediaTools
             .WithArguments(args =>
             {
                 args.Add(StringTable.GetText437());
-                args.Add(StringTable.GetText438()).Add(firstInputPath);
-                args.Add(StringTable.GetText438()).Add(secondInputPath);
+                args.Add(StringTable.GetText438()).Add(videoPath);
+                args.Add(StringTable.GetText438()).Add(audioPath);
                 args.Add(StringTable.GetText457()).Add(StringTable.GetText468());
                 args.Add(StringTable.GetText449()).Add(StringTable.GetText468());
                 args.Add(StringTable.GetText469()).Add(StringTable.GetText470());

@@ -19,7 +19,7 @@ internal sealed class ProcessSuspender
     /// </summary>
     const uint TH32CS_SNAPPROCESS = 0x02;
 
-    bool _isThrottled;
+    bool _isSuspended;
 
     [DllImport("kernel32.dll", SetLastError = true)]
     static extern IntPtr CreateToolhelp32Snapshot(uint dwFlags, uint th32ProcessID);
@@ -61,9 +61,9 @@ internal sealed class ProcessSuspender
         lock (_lock)
         {
             _registered.Add(pid);
-            // A root added while throttled is stopped at once instead of running until the next
+            // A root added while suspended is stopped at once instead of running until the next
             // toggle.
-            if (_isThrottled) SuspendTree(pid);
+            if (_isSuspended) SuspendTree(pid);
         }
     }
 
@@ -91,8 +91,8 @@ internal sealed class ProcessSuspender
         {
             // Repeating the current state is a no-op, so a second true never suspends the tree
             // again.
-            if (_isThrottled == value) return;
-            _isThrottled = value;
+            if (_isSuspended == value) return;
+            _isSuspended = value;
 
             if (value)
             {
@@ -118,7 +118,7 @@ internal sealed class ProcessSuspender
         foreach (var pid in GetProcessTree(rootPid).Reverse())
         {
             // Skipping known PIDs keeps overlapping trees, or an AddProcess while already
-            // throttled, from suspending the same process twice.
+            // suspended, from suspending the same process twice.
             if (_suspended.Contains(pid)) continue;
             // A PID is recorded only when the suspend succeeded, so resume touches nothing this
             // instance did not stop.

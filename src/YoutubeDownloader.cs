@@ -854,7 +854,7 @@ public class YoutubeDownloader
                 item.Stage = Stage.Converting;
                 item.Subtitle = StringTable.GetText565();
                 var ffmpegProgress = CreateFFmpegProgress(item, progressEnd, 99, duration, StringTable.GetText566());
-                await MediaTools.MergeAudioAsync(videoPath, audioPath, outputPath, ffmpegProgress, ct, _processes.AddProcess, _processes.RemoveProcess);
+                await MediaTools.MergeVideoAndAudioAsync(videoPath, audioPath, outputPath, ffmpegProgress, ct, _processes.AddProcess, _processes.RemoveProcess);
             }
             finally
             {

@@ -93,7 +93,7 @@ public class CsharpWebBridge
                 _ when method == StringTable.GetText71() => OpenPath(args.Length > 0 ? args[0].GetString() : null),
                 _ when method == StringTable.GetText72() => StopItem(args.Length > 0 ? args[0].GetString() : null),
                 _ when method == StringTable.GetText73() => DetectPlatform(args.Length > 0 ? args[0].GetString() : null),
-                _ when method == StringTable.GetText74() => GetAlbumCover(args.Length > 0 ? args[0].GetString() : null, args.Length > 1 && args[1].ValueKind == JsonValueKind.Number ? args[1].GetInt32() : 1000),
+                _ when method == StringTable.GetText74() => GetWaveformImage(args.Length > 0 ? args[0].GetString() : null, args.Length > 1 && args[1].ValueKind == JsonValueKind.Number ? args[1].GetInt32() : 1000),
                 _ when method == StringTable.GetText75() => ExitApplication(),
                 _ when method == StringTable.GetText76() => Inspect(args.Length > 0 ? args[0].GetString() ?? StringTable.GetText30() : StringTable.GetText30(), args.Length > 1 && args[1].GetBoolean()),
                 _ when method == StringTable.GetText77() => GetHistory(),
@@ -122,10 +122,10 @@ public class CsharpWebBridge
     /// Builds the license block sent back with several replies. Premium reports 9999 remaining
     /// uses, and a caller-supplied count takes precedence over both.
     /// </summary>
-    private static object Settings(int? average = null)
+    private static object Settings(int? remainingOverride = null)
     {
         var status = LicenseManager.GetInstance().GetLicenseStatus();
-        var remaining = average ?? (status.IsPremium ? 9999 : LicenseManager.GetInstance().GetRemainingUsage(5));
+        var remaining = remainingOverride ?? (status.IsPremium ? 9999 : LicenseManager.GetInstance().GetRemainingUsage(5));
         return new { plan = status.IsPremium ? StringTable.GetText94() : StringTable.GetText93(), activated = status.IsActivated, limit = status.Limit, batchLimit = 5, remaining, status = status.Title };
     }
 
@@ -338,16 +338,16 @@ public class CsharpWebBridge
         return JsonSerializer.Serialize(new { ok = true, path, fileName = Path.GetFileName(path), directory = Path.GetDirectoryName(path), durationSeconds });
     }
 
-    private string GetAlbumCover(string? path, int durationMs)
+    private string GetWaveformImage(string? path, int width)
     {
         if (string.IsNullOrEmpty(path) || !File.Exists(path)) return JsonSerializer.Serialize(new { ok = false, error = StringTable.GetText120() });
         try
         {
-            // A duration of zero or less falls back to 1000 ms. The rendered image is read into
+            // A width of zero or less falls back to 1000 pixels. The rendered image is read into
             // memory and its temp file deleted; a failed delete is ignored.
-            var coverPath = Task.Run(() => MediaTools.RenderWaveformAsync(path, durationMs > 0 ? durationMs : 1000, CancellationToken.None)).GetAwaiter().GetResult();
-            var bytes = File.ReadAllBytes(coverPath);
-            try { File.Delete(coverPath); } catch { }
+            var imagePath = Task.Run(() => MediaTools.RenderWaveformAsync(path, width > 0 ? width : 1000, CancellationToken.None)).GetAwaiter().GetResult();
+            var bytes = File.ReadAllBytes(imagePath);
+            try { File.Delete(imagePath); } catch { }
             return JsonSerializer.Serialize(new { ok = true, image = StringTable.GetText125() + Convert.ToBase64String(bytes) });
         }
         catch (Exception ex) { return JsonSerializer.Serialize(new { ok = false, error = ex.Message }); }
