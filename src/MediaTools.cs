@@ -186,11 +186,10 @@ public static class MediaTools
         Action<int>? processStarted = null,
         Action<int>? processExited = null)
     {
-        var exe = FindFfmpegPath();
         // The cover is embedded only when the file actually exists; a missing path silently falls
         // back to audio-only output.
         var hasThumbnail = !string.IsNullOrEmpty(thumbnailPath) && File.Exists(thumbnailPath);
-        var command = Cli.Wrap(exe)
+        var command = Cli.Wrap(FindFfmpegPath())
             .WithArguments(args =>
             {
                 args.Add(StringTable.GetText437());

@@ -29,7 +29,7 @@ public class CsharpWebBridge
     private string _batchStatus = StringTable.GetText49(), _batchProgressText = StringTable.GetText50();
     private readonly List<MainViewModel> _items = new();
     string _pendingClipboardTextValue = StringTable.GetText30();
-    string _previewUrlValue = StringTable.GetText30();
+    string _previewPath = StringTable.GetText30();
     CancellationTokenSource? _cts;
     YoutubeDownloader? _queue;
     bool _paused;
@@ -390,7 +390,7 @@ public class CsharpWebBridge
     {
         if (!string.IsNullOrEmpty(path) && File.Exists(path))
         {
-            _previewUrlValue = path;
+            _previewPath = path;
             // The previous preview device is closed before the new file is opened.
             mciSendString(StringTable.GetText129(), null, 0, IntPtr.Zero);
             mciSendString(StringTable.GetText130() + path + StringTable.GetText131(), null, 0, IntPtr.Zero);
@@ -423,12 +423,12 @@ public class CsharpWebBridge
             for (var attempt = 0; attempt < 1200; attempt++)
             {
                 await Task.Delay(500);
-                if (_previewUrlValue != path) return;
+                if (_previewPath != path) return;
                 status.Clear();
                 mciSendString(StringTable.GetText574(), status, 64, IntPtr.Zero);
                 if (status.ToString().Trim().Equals(StringTable.GetText575(), StringComparison.OrdinalIgnoreCase))
                 {
-                    _previewUrlValue = StringTable.GetText30();
+                    _previewPath = StringTable.GetText30();
                     return;
                 }
             }
@@ -440,7 +440,7 @@ public class CsharpWebBridge
 
     private string StopPreviewAudio()
     {
-        _previewUrlValue = StringTable.GetText30();
+        _previewPath = StringTable.GetText30();
         mciSendString(StringTable.GetText136(), null, 0, IntPtr.Zero);
         mciSendString(StringTable.GetText129(), null, 0, IntPtr.Zero);
         return JsonSerializer.Serialize(new { ok = true });
@@ -797,7 +797,7 @@ public class CsharpWebBridge
             {
                 [StringTable.GetText177()] = new { batchId = _batchId, batchStatus = _batchStatus, batchProgressText = _batchProgressText, batchProgress = Math.Round(total, 1), items, paused = _paused, searchResults = false, searchOffset = 0, playlist = (string?)null, warnings = Array.Empty<string>() }
             };
-            return JsonSerializer.Serialize(new { state, preview = _previewUrlValue, clipboard, license = Settings(), updater = new { updating = YtDlpUpdater.GetIsUpdating(), progress = YtDlpUpdater.GetProgressPercent(), hasToolPath = YoutubeDownloader.HasToolPath } });
+            return JsonSerializer.Serialize(new { state, preview = _previewPath, clipboard, license = Settings(), updater = new { updating = YtDlpUpdater.GetIsUpdating(), progress = YtDlpUpdater.GetProgressPercent(), hasToolPath = YoutubeDownloader.HasToolPath } });
         }
     }
 
